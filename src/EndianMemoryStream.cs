@@ -1,0 +1,165 @@
+using System;
+using System.IO;
+using CCRSAppSvr;
+
+namespace CCRSAppSvr
+{
+	public class EndianMemoryStream : UnmanagedMemoryStream
+	{
+		//
+		// Module Name: EndianMemoryStream.cs
+		//
+		// Classes defined:
+		//	EndianMemoryStream
+		//      - reads integer, time_t and string values from the stream
+		//
+		/*************************************************************************************/
+		private static readonly CCRSLogger log = CCRSLogManager.GetLogger(typeof(EndianMemoryStream));
+
+		public EndianMemoryStream(int capacity) : base(capacity)
+		{
+		}
+
+		#region Nested Endian Reads
+		/// <summary>
+		/// Returns 0 on a short read, so a stored 0 cannot be told apart from the end of data.
+		/// </summary>
+		public uint ReadUInt32()
+		{
+			byte[] bb = new byte[4];
+			int i;
+			uint u = ReadUInt32(bb, 0, out i);
+			if (i != 4)
+				return 0;
+			return u;
+		}
+
+		public uint ReadUInt32(byte[] buffer, int offset, out int bytesRead)
+		{
+			uint u = 0;
+			bytesRead = Read(buffer, offset, 4);
+			if (bytesRead != 4)
+			{
+				log.Error("[20041202113746] " + 
+					"Could not read enough bytes for a uint");
+				return 0;
+			}
+			// The value is taken from buffer index 0, not offset, so a nonzero offset decodes
+			// stale bytes. Byte order follows the host, since BitConverter is used.
+			u = (uint)System.BitConverter.ToInt32(buffer, 0);
+			return u;
+		}
+
+		public int ReadInt32(byte[] buffer, int offset, out int bytesRead)
+		{
+			int i = 0;
+			bytesRead = Read(buffer, offset, 4);
+			if (bytesRead != 4)
+			{
+				log.Error("[20041202113747] " + 
+					"Could not read enough bytes for an int");
+				return 0;
+			}
+			i = System.BitConverter.ToInt32(buffer, 0);
+			return i;
+		}
+
+		public ushort ReadUInt16(byte[] buffer, int offset, out int bytesRead)
+		{
+			ushort u = 0;
+			bytesRead = Read(buffer, offset, 2);
+			if (bytesRead != 2)
+			{
+				log.Error("[20041202113748] " + 
+					          "Could not read enough bytes for a ushort");
+				return 0;
+			}
+			u = (ushort)System.BitConverter.ToInt16(buffer, 0);
+			return u;
+		}
+
+		public short ReadInt16(byte[] buffer, int offset, out int bytesRead)
+		{
+			short s = 0;
+			bytesRead = Read(buffer, offset, 2);
+			if (bytesRead != 2)
+			{
+				log.Error("[20041202113749] " + 
+					          "Could not read enough bytes for a short");
+				return 0;
+			}
+			s = System.BitConverter.ToInt16(buffer, 0);
+			return s;
+		}
+
+		public DateTime ReadTimeT()
+		{
+			uint u = ReadUInt32();
+			return GlobalData.ConvertTimeTToDateTime(u);
+		}
+
+		public DateTime ReadTimeT(byte[] buffer, int offset, out int bytesRead)
+		{
+			uint u = ReadUInt32(buffer, offset, out bytesRead);
+			if (bytesRead != 4)
+			{
+				log.Error("[20041202113750] " + 
+					          "Could not read enough bytes for a time_t");
+				return new DateTime();
+			}
+			return GlobalData.ConvertTimeTToDateTime(u);
+		}
+
+		/// <summary>
+		/// Reads a 4-byte length and then that many bytes into buffer at offset. bytesRead counts
+		/// the 4 length bytes even when the string read fails, and the empty string is returned on
+		/// any failure.
+		/// </summary>
+		public String ReadString(byte [] buffer, int offset, out int bytesRead)
+		{
+			byte[] lenBb = new byte[4];
+			String s1 = "";
+			int bytesRead2 = 0;
+
+			bytesRead = 0;
+			// The length prefix goes into its own 4-byte array, so offset must be 0 here or the
+			// read fails the range check.
+			int iLen = ReadInt32(lenBb, offset, out bytesRead2);
+			bytesRead = bytesRead2;
+
+			if (bytesRead2 != 4)
+			{
+				log.Error("[20041202113751] " + 
+					          "Could not read enough bytes for a string length");
+				return s1;
+			}
+			// if length is 0 then no point in continuing
+			if (iLen == 0)
+				return s1;
+
+			// length must fit in the supplied buffer
+			if (iLen < 0 || buffer == null || offset < 0 || offset > buffer.Length || iLen > buffer.Length - offset)
+			{
+				log.Error("[20041202113752] " + 
+					          "Invalid string length " + iLen);
+				return s1;
+			}
+
+			// length > 0, try reading string
+			bytesRead2 = Read(buffer, offset, iLen);
+			if (bytesRead2 != iLen)
+			{
+				log.Error("[20041202113752] " + 
+					          "Could not read enough bytes for complete string");
+				return s1;
+			}
+
+			bytesRead += bytesRead2;
+			// convert to a string
+			s1 = GlobalData.RemoveInvalidChars(buffer, iLen);
+			return s1;
+		}
+		#endregion Nested Endian Reads
+
+	}
+}
