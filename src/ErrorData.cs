@@ -14,6 +14,8 @@ namespace CCRSAppSvr
 		/*************************************************************************************/
 		private const string cErrorDataTag = "ErrorData";
 		private const string cReqStringTag = "ReqString";
+		/// <summary>The reasons written as Reason are the strings of GlobalData.SevereErrorReasons.</summary>
+		public class ErrorCodeType : GlobalData.SevereErrorReasons { }
 		protected ErrorData()
 		{
 		}

@@ -178,7 +178,7 @@ namespace CCRSAppSvr
         /// <summary>
         /// These strings are sent to clients as error reasons, so their text must not change.
         /// </summary>
-        public struct SevereErrorReasons
+        public class SevereErrorReasons
         {
             public const string InvalidRequest = "InvalidRequest";
             public const string VMServiceNotRunning = "VMServiceNotRunning";

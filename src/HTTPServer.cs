@@ -138,6 +138,14 @@ namespace CCRSAppSvr
 				}
 				paramType.Add("QDataType");
 				paramValue.Add(val);
+
+				// the range as local times; one that does not parse fails the query
+				if(!DateTime.TryParse(GetQueryVal("QStartDate") + " " + GetQueryVal("QStartTime"), out _startTime)
+					|| !DateTime.TryParse(GetQueryVal("QEndDate") + " " + GetQueryVal("QEndTime"), out _endTime))
+				{
+					_log.Error("[20261213113000] Invalid Query(10) - bad report date or time: " + query);
+					return false;
+				}
 			}
 
 			// check for password
@@ -162,6 +170,16 @@ namespace CCRSAppSvr
 		{
 			return (FTEncrypt.Encrypt(GetQueryVal("KKPW")));
 		}		
+
+		public DateTime GetQueryStartTime()
+		{
+			return _startTime;
+		}
+
+		public DateTime GetQueryEndTime()
+		{
+			return _endTime;
+		}
 
 		public string GetQueryDataType()
 		{

@@ -9,6 +9,12 @@ namespace CCRSAppSvr
 	public class HistoricalAgentLoginData
 	{
 		// --------------------------------------------------------------------------------------------
+		public HistoricalAgentLoginData( IDbConnection dbConnection )
+		{
+			m_dbConnection	= dbConnection;
+		}
+
+		// --------------------------------------------------------------------------------------------
 		public bool				Initialize			( ref Guid guidId, ref DateTime timeQueryStart,
 														ref DateTime timeQueryEnd )
 		{

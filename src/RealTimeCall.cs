@@ -198,13 +198,13 @@ namespace CCRSAppSvr {
 			}
 
 			// Connected DN & its type
-			if ( data.connectedDn1.Length > 0 && data.dnType1 != GlobalData.rtDNType.enDNTypeNone && data.dnType1 != GlobalData.rtDNType.enDNTypeMAX ) {
+			if ( data.connectedDn1.Length > 0 && data.dnType1 != GlobalData.rtDNType.enDNTypeUnused && data.dnType1 != GlobalData.rtDNType.enDNTypeMAX ) {
 				data2.Initialize((int)data.dnType1, data.connectedDn1, NameIdData._enNameIdType.DNInfo);
 				if ( data2.OutputData( xmlText ) == false )
 					return( false );
 			}
 
-			if ( data.connectedDn2.Length > 0 && data.dnType2 != GlobalData.rtDNType.enDNTypeNone && data.dnType2 != GlobalData.rtDNType.enDNTypeMAX ) {
+			if ( data.connectedDn2.Length > 0 && data.dnType2 != GlobalData.rtDNType.enDNTypeUnused && data.dnType2 != GlobalData.rtDNType.enDNTypeMAX ) {
 				data2.Initialize((int)data.dnType2, data.connectedDn2, NameIdData._enNameIdType.DNInfo);
 				if ( data2.OutputData( xmlText ) == false )
 					return( false );

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace CCRSAppSvr
+namespace CCRSAppSvr.Common
 {
 	public class Signal
 	{
