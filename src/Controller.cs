@@ -566,6 +566,54 @@ namespace CCRSAppSvr
 		}
 		
 		/// <summary>
+		/// Reads the call center's reply to the Startup message. Success 1 registers this server:
+		/// it takes the password, schema version, platform and boot time of the reply, ends the
+		/// sessions the database still holds open from before that boot and stores the platform.
+		/// Anything else is a refusal, kept with its FailureReason for VerifyCCStatus.
+		/// </summary>
+		private bool ProcessCallCenterResponse(XmlDocument xmlDoc)
+		{
+			if (GetResponseValue(xmlDoc, cCallCenterStartupRegisteredSuccessTag) != "1")
+			{
+				string reason = GetResponseValue(xmlDoc, cCallCenterStartupRegisteredFailureTag);
+				lock (GlobalData.appSvrConnInfo)
+				{
+					GlobalData.appSvrConnInfo.connectedToCallCenterRefused = true;
+					GlobalData.appSvrConnInfo.connectionRefusedReason = (reason == null || reason == "") ? cCallCenterStartupUnknownServerError : reason;
+				}
+				log.Warn("[20261213120000] Controller registration refused by the CallCenter: " + reason);
+				return false;
+			}
+			string platform = GetResponseValue(xmlDoc, cCallCenterPlatformTag);
+			string platformVer = GetResponseValue(xmlDoc, cCallCenterPlatformVerTag);
+			callcenterBootTime = GlobalData.ConvertTimeTToDateTime(Convert.ToUInt32(GetResponseValue(xmlDoc, cCallCenterStartupBootTimeTag)));
+			CCRSAppSvrConsole.CCPwd = FTEncrypt.ToByteArray(GetResponseValue(xmlDoc, cCallCenterStartupPassWdTag));
+			GlobalData.xmlSchemaVersion = XMLVersionElement.ReadXML(xmlDoc.GetElementsByTagName(cCallCenterStartupVerTag)[0]);
+			lock (GlobalData.appSvrConnInfo)
+			{
+				GlobalData.appSvrConnInfo.connectedToCallCenterRefused = false;
+				GlobalData.appSvrConnInfo.connectionRefusedReason = "";
+				GlobalData.appSvrConnInfo.platformType = platform;
+				GlobalData.appSvrConnInfo.platformVersion = platformVer;
+			}
+			callcenterRegistered = true;
+			DBUtils.EndAllOpenDBSessions(callcenterBootTime);
+			DBUtils.SetCCServerInfo(platform, platformVer);
+			log.Info("[20261213120001] Controller registered with the CallCenter, booted " + callcenterBootTime.ToString("s")
+				+ ", schema version " + GlobalData.xmlSchemaVersion);
+			return true;
+		}
+
+		/// <summary>
+		/// The text of the first element of that name anywhere in the reply, or null.
+		/// </summary>
+		private static string GetResponseValue(XmlDocument xmlDoc, string tagName)
+		{
+			XmlNodeList nodes = xmlDoc.GetElementsByTagName(tagName);
+			return nodes.Count > 0 ? nodes[0].InnerText.Trim() : null;
+		}
+
+		/// <summary>
 		/// Helper function to build the Application Server startup command
 		/// </summary>
 		/// <param name="xmlText">The XmlTextWriter to generate output XML into</param>

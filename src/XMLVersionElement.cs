@@ -26,6 +26,15 @@ namespace CCRSAppSvr
 			return true;
 		}
 
+		/// <summary>
+		/// Reads the form OutputXML writes.
+		/// </summary>
+		static public Version ReadXML(XmlNode node)
+		{
+			return new Version(Convert.ToInt32(node[cMajor].InnerText), Convert.ToInt32(node[cMinor].InnerText),
+				Convert.ToInt32(node[cBuild].InnerText), Convert.ToInt32(node[cRev].InnerText));
+		}
+
 		#endregion
 	}
 }
