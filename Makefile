@@ -6,6 +6,7 @@ build:
 	$(MAKE) -C stubs
 	dotnet build -nologo -v q src/CCRSAppSvr.csproj
 	dotnet build -nologo -v q stubs/CallCenter/CallCenter.csproj
+	dotnet build -nologo -v q src/CCRSAppServer/CCRSAppServer.csproj
 
 test: build
 	LD_LIBRARY_PATH=$(LIB) dotnet test -nologo tests/CCRSAppSvr.Tests

@@ -5,3 +5,4 @@ using System.Runtime.CompilerServices;
 // ccrsdb_ver row lies between GlobalData.minDBVersion and it.
 [assembly: AssemblyVersion("2761.16573.0.0")]
 [assembly: InternalsVisibleTo("CCRSAppSvr.Tests")]
+[assembly: InternalsVisibleTo("CCRSAppServer")]
