@@ -293,29 +293,29 @@ namespace CCRSAppSvr
         public static ConnectionInfo appSvrConnInfo = new ConnectionInfo();
 
         // Historical data blob representation: this is for number of bytes of a single array entry
-        public static int nBlobAgtInfoBytesPerEntry;
+        public static int nBlobAgtInfoBytesPerEntry = 5;
         public static int nBlobAgtInfoTotalBytes;
-        public static int nBlobSSInfoBytesPerEntry;
+        public static int nBlobSSInfoBytesPerEntry = 15;
         public static int nBlobSSInfoTotalBytes;
-        public static int nBlobHoldInfoBytesPerEntry;
+        public static int nBlobHoldInfoBytesPerEntry = 8;
         public static int nBlobHoldInfoTotalBytes;
-        public static int nBlobBrowserInfoBytesPerEntry;
+        public static int nBlobBrowserInfoBytesPerEntry = 8;
         public static int nBlobBrowserInfoTotalBytes;
-        public static int nBlobTextChatInfoBytesPerEntry;
+        public static int nBlobTextChatInfoBytesPerEntry = 8;
         public static int nBlobTextChatInfoTotalBytes;
-        public static int nBlobSSPriorityInfoBytesPerEntry;
+        public static int nBlobSSPriorityInfoBytesPerEntry = 6;
         public static int nBlobSSPriorityInfoTotalBytes;
-        public static int nBlobConfInfoBytesPerEntry;
+        public static int nBlobConfInfoBytesPerEntry = 24;
         public static int nBlobConfInfoTotalBytes;
-        public static int nBlobCallerInputRuleInfoBytesPerEntry;
+        public static int nBlobCallerInputRuleInfoBytesPerEntry = 22;
         public static int nBlobCallerInputRuleInfoTotalBytes;
-        public static int nBlobSupervisedInfoBytesPerEntry;
+        public static int nBlobSupervisedInfoBytesPerEntry = 10;
         public static int nBlobSupervisedInfoTotalBytes;
-        public static int nBlobACInfoBytesPerEntry;
+        public static int nBlobACInfoBytesPerEntry = 40;
         public static int nBlobACInfoTotalBytes;
-        public static int nBlobHelpReqInfoBytesPerEntry;
+        public static int nBlobHelpReqInfoBytesPerEntry = 4;
         public static int nBlobHelpReqInfoTotalBytes;
-        public static int nBlobHelpReqRespInfoBytesPerEntry;
+        public static int nBlobHelpReqRespInfoBytesPerEntry = 11;
         public static int nBlobHelpReqRespInfoTotalBytes;
 
         #endregion
