@@ -95,7 +95,7 @@ namespace CCRSAppSvr
         private string m_connEnd;
         private System.Guid m_guidId;
         private System.Guid m_connGuid;
-        private byte m_finalDisconnectReason;
+        private byte? m_finalDisconnectReason;
 
         private byte m_connDnType;
         private byte m_connCallType;
@@ -154,7 +154,7 @@ namespace CCRSAppSvr
             // progress get none.
             if (m_bCallEnded)
             {
-                if (!m_finalDisconnectReason.Equals(""))
+                if (m_finalDisconnectReason.HasValue)
                 {
                     // Codes 0 to 7 map to fixed reason names; any other byte writes no
                     // FinalDiscReason element at all.

@@ -106,7 +106,7 @@ namespace CCRSAppSvr
 			m_startTime				= GetTimeString(rdr, c_colCallStart);
 			m_endTime				= GetTimeString(rdr, c_colCallEnd);
 			m_bCallEnded			= !rdr.IsDBNull(c_colCallDone);
-			m_finalDisconnectReason	= rdr.IsDBNull(c_colCallFinalDiscReason) ? (byte)0 : (byte)rdr.GetInt16(c_colCallFinalDiscReason);
+			m_finalDisconnectReason	= rdr.IsDBNull(c_colCallFinalDiscReason) ? (byte?)null : (byte)rdr.GetInt16(c_colCallFinalDiscReason);
 			m_line					= rdr.IsDBNull(c_colCallLine) ? (Int16)0 : rdr.GetInt16(c_colCallLine);
 			m_targetLine			= rdr.IsDBNull(c_colCallTargetLine) ? (Int16)0 : rdr.GetInt16(c_colCallTargetLine);
 			m_clid					= GetTrimmedString(rdr, c_colCallCLID);
