@@ -94,9 +94,8 @@ namespace CCRSAppSvr
 
 			tmpStr		=	"";
 
-			// The upper bound is index plus the length 20, not index plus 21, so this reads
-			// offsets 1 to 19, which is 19 bytes.
-			for( i=index + c_indexMatchStr; i<index + c_lenMatchStr; i++ )
+			// Reads the 20 match string bytes, offsets 1 to 20 of the entry.
+			for( i=index + c_indexMatchStr; i<index + c_indexMatchStr + c_lenMatchStr; i++ )
 			{
 				tmpByte	=	byteArray[i];
 				tmpChar	=	(char)tmpByte;
