@@ -773,6 +773,33 @@ namespace CallCenterStandIn
 		}
 
 		/// <summary>
+		/// One SQLWrite request for stmts[from..to), numbering the STMTs from nextStmtId.
+		/// XmlTextWriter escapes the SQL text.
+		/// </summary>
+		static string BuildSqlWrite(string id, List<string> stmts, int from, int to)
+		{
+			StringWriter sw = new StringWriter();
+			XmlTextWriter x = new XmlTextWriter(sw);
+			x.WriteStartElement("BCMReq");
+			x.WriteElementString("Id", id);
+			x.WriteElementString("Time", Now().ToString());
+			x.WriteStartElement("SQLWrite");
+			for (int i = from; i < to; i++)
+			{
+				x.WriteStartElement("STMT");
+				x.WriteElementString("Id", (nextStmtId++).ToString());
+				x.WriteElementString("SQL", stmts[i]);
+				x.WriteEndElement();
+			}
+			x.WriteStartElement("ReqNumRowsAffected");
+			x.WriteEndElement();
+			x.WriteEndElement(); // SQLWrite
+			x.WriteEndElement(); // BCMReq
+			x.Flush();
+			return sw.ToString();
+		}
+
+		/// <summary>
 		/// Sends a file's statements as SQLWrite batches, one request at a time, printing each
 		/// reply. Stops at the first batch that is not answered with Result 1.
 		/// </summary>
@@ -792,41 +819,23 @@ namespace CallCenterStandIn
 			Print("sql " + file + ": " + stmts.Count + " statements in " + batches + " SQLWrite requests");
 			for (int b = 0; b < batches && !s.Ended; b++)
 			{
-				string id = NewId();
-				StringWriter sw = new StringWriter();
-				XmlTextWriter x = new XmlTextWriter(sw);
-				x.WriteStartElement("BCMReq");
-				x.WriteElementString("Id", id);
-				x.WriteElementString("Time", Now().ToString());
-				x.WriteStartElement("SQLWrite");
-				long first = nextStmtId;
-				for (int i = b * sqlBatch; i < Math.Min(stmts.Count, (b + 1) * sqlBatch); i++)
-				{
-					x.WriteStartElement("STMT");
-					x.WriteElementString("Id", (nextStmtId++).ToString());
-					x.WriteElementString("SQL", stmts[i]);
-					x.WriteEndElement();
-				}
-				x.WriteStartElement("ReqNumRowsAffected");
-				x.WriteEndElement();
-				x.WriteEndElement(); // SQLWrite
-				x.WriteEndElement(); // BCMReq
-				x.Flush();
-				string request = sw.ToString();
-				foreach (char ch in request)
-				{
-					if (ch > 127)
-					{
-						Print("warning: request " + id + " has non-ASCII text; the server reads it as '?'");
-						break;
-					}
-				}
-
 				string reply;
+				// one request at a time on the port; STMT Ids unique across requests
 				lock (s.Hst.Lock)
 				{
 					if (!s.Hst.IsConnected && !s.Hst.Connect(s, 15))
 						return;
+					string id = NewId();
+					long first = nextStmtId;
+					string request = BuildSqlWrite(id, stmts, b * sqlBatch, Math.Min(stmts.Count, (b + 1) * sqlBatch));
+					foreach (char ch in request)
+					{
+						if (ch > 127)
+						{
+							Print("warning: request " + id + " has non-ASCII text; the server reads it as '?'");
+							break;
+						}
+					}
 					try
 					{
 						s.Hst.Send(Encoding.ASCII.GetBytes(request));
