@@ -267,6 +267,53 @@ namespace CCRSAppSvr
             enCallbackAgentFail=5, enCallbackCallerFail=6, enErrRecover=7, enDiscReasonMAX=BIG_VALUE};
         public enum AcdCallSetPriorityReason {enSetPriorityByOriginalValue=0, enSetPriorityByCLIDDNISRule=1,
                 enSetPriorityByCallerInputRule=2, enSetPriorityByOverflowRule=3, enSetPriorityTypeMAX=BIG_VALUE};
+        /// <summary>
+        /// agt.agt_type as the call center writes it, which is its real-time agent type code.
+        /// </summary>
+        public enum AGENTTYPE {VOICE_ONLY = (int)rtAgentType.enAgentTypeVoice, MMCC_ONLY = (int)rtAgentType.enAgentTypeMMCC,
+            MMCC_VOICE = (int)rtAgentType.enAgentTypeBoth};
+        /// <summary>
+        /// Result column positions of the ClientSQLCommands queries, named in two shapes:
+        /// SQLSPROC.COLUMN.QUERY (read as int) and SQLSPROC.QUERY.COLUMN (read as byte). Each value
+        /// is the column's position in that query's select list, so the two change together.
+        /// </summary>
+        public class SQLSPROC
+        {
+            // GET_AGENT_LOGINS: guid, id, name, agt_type, super, auto_logout, auto_ans, start_login, end_login
+            public enum AGTID {GETALLLOGINS = 0};
+            public enum AGTUSERID {GETALLLOGINS = 1};
+            public enum AGTNAME {GETALLLOGINS = 2};
+            public enum AGTTYPE {GETALLLOGINS = 3};
+            public enum AGTSUPER {GETALLLOGINS = 4};
+            public enum AGTAUTOLOGOUT {GETALLLOGINS = 5};
+            public enum AGTAUTOANSWER {GETALLLOGINS = 6};
+            public enum AGTSTARTTIME {GETALLLOGINS = 7};
+            public enum AGTENDTIME {GETALLLOGINS = 8};
+            // GET_AGT_IDLE_SESSIONS: start_idle, end_idle
+            public enum AGTIDLESTART {GETIDLE = 0};
+            public enum AGTIDLEEND {GETIDLE = 1};
+            // GET_AGT_WRAP_SESSIONS: conn_id, start_wrap, end_wrap
+            public enum WRAPCONNID {GETWRAP = 0};
+            public enum WRAPSTART {GETWRAP = 1};
+            public enum WRAPEND {GETWRAP = 2};
+            // GET_AGT_NOT_READY_SESSIONS: start_not_ready, end_not_ready
+            public enum AGTNOTREADYSTART {GETNOTREADY = 0};
+            public enum AGTNOTREADYEND {GETNOTREADY = 1};
+            // GET_AGT_SUPER_MODE_SESSIONS: start_super_mode, end_super_mode
+            public enum AGTSUPERSTART {GETSUPER = 0};
+            public enum AGTSUPEREND {GETSUPER = 1};
+            // GET_AGT_MONITOR_TIME_SESSIONS: start_monitor, end_monitor;
+            // GET_AGT_SUPERVISED_SESSIONS: superid, ssid, start_supervised, end_supervised
+            public enum AGTSUPERVISEDSTART {GETMONITORTIME = 0, GETSUPERVISED = 2};
+            public enum AGTSUPERVISEDEND {GETMONITORTIME = 1, GETSUPERVISED = 3};
+            public enum AGTSUPERVISEDSUPERID {GETSUPERVISED = 0};
+            public enum AGTSPSSID {GETSUPERVISED = 1};
+            // GET_AGT_SS_SET_LOGINS: ssid, dn, priority, logout_reason, login, logout; the dn is
+            // read at LOGINPRIORITY - 1, so it must stay just before the priority
+            public enum GETSSLOGINSETLOGINS {SSID = 0, LOGINPRIORITY = 2, LOGOUTREASON = 3, SSSTARTTIME = 4, SSENDTIME = 5};
+            // GET_AGT_SS_PC_LOGINS: ssid, priority, logout_reason, login, logout
+            public enum GETSSLOGINPCLOGINS {SSID = 0, LOGINPRIORITY = 1, LOGOUTREASON = 2, PCSTARTTIME = 3, PCENDTIME = 4};
+        }
         
         // GUIDs used throughout server code
         public const string g_strGuidNull = "00000000-0000-0000-0000-000000000000";
