@@ -1,5 +1,5 @@
 # make test: builds the native stand-ins, the server, the service host and the call-center
-# stand-in, then runs the tests under Mono (PostgreSQL from scripts/startdb.sh must be up).
+# stand-in, starts PostgreSQL with the schema (scripts/startdb.sh) and runs the tests under Mono.
 LIB = $(CURDIR)/stubs/lib
 
 build:
@@ -9,6 +9,7 @@ build:
 	dotnet build -nologo -v q src/CCRSAppServer/CCRSAppServer.csproj
 
 test: build
+	scripts/startdb.sh
 	LD_LIBRARY_PATH=$(LIB) dotnet test -nologo tests/CCRSAppSvr.Tests
 
 .PHONY: build test
