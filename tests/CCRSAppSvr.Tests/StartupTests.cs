@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -26,6 +28,40 @@ namespace CCRSAppSvr.Tests
 				text.Append(Encoding.ASCII.GetString(buf, 0, n));
 			}
 			return text.ToString();
+		}
+
+		/// <summary>
+		/// The database is accepted only between GlobalData.minDBVersion and the assembly version.
+		/// </summary>
+		[Theory]
+		[InlineData(2761, 16573, 0, true)]
+		[InlineData(2761, 16574, 0, false)]
+		[InlineData(2, 0, 6, false)]
+		public void DatabaseVersionWindow(short major, short minor, short build, bool accepted)
+		{
+			MethodInfo getCCServerInfo = typeof(Controller).GetMethod("GetCCServerInfo", BindingFlags.NonPublic | BindingFlags.Instance);
+			try
+			{
+				SetDBVersion(major, minor, build);
+				Assert.Equal(accepted, (bool)getCCServerInfo.Invoke(new Controller(), null));
+			}
+			finally
+			{
+				SetDBVersion(2761, 16573, 0);
+			}
+		}
+
+		private static void SetDBVersion(short major, short minor, short build)
+		{
+			IDbConnection conn = GlobalData.GetDBConn();
+			conn.Open();
+			IDbCommand cmd = conn.CreateCommand();
+			cmd.CommandText = "update ccrsdb_ver set maj_ver = :MAJ, min_ver = :MIN, rev_ver = :REV";
+			cmd.Parameters.Add(new PGSql.PGDBParameter("MAJ", DbType.Int16) { Value = major });
+			cmd.Parameters.Add(new PGSql.PGDBParameter("MIN", DbType.Int16) { Value = minor });
+			cmd.Parameters.Add(new PGSql.PGDBParameter("REV", DbType.Int16) { Value = build });
+			cmd.ExecuteNonQuery();
+			conn.Close();
 		}
 
 		[Fact]
