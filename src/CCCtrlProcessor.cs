@@ -162,6 +162,7 @@ namespace CCRSAppSvr
 									log.Error("[20041202113648] --------------------Begin Bad CCCtrl XmlDocument Info--------------------");
 									log.Error(tagData);
 									log.Error("[20041202113648] ---------------------End Bad CCCtrl XmlDocument Info---------------------");
+									continue;
 								}
 
 								XmlNodeList theNodeList = BCMReqNodes[0].ChildNodes;
@@ -197,6 +198,7 @@ namespace CCRSAppSvr
 									log.Error("[20041202113649] --------------------Begin Bad CCCtrl XmlDocument Info--------------------");
 									log.Error(tagData);
 									log.Error("[20041202113649] ---------------------End Bad CCCtrl XmlDocument Info---------------------");
+									continue;
 								}
 
 								sCCId = theNodeList[idIdx].InnerText;

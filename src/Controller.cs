@@ -581,7 +581,7 @@ namespace CCRSAppSvr
 					GlobalData.appSvrConnInfo.connectedToCallCenterRefused = true;
 					GlobalData.appSvrConnInfo.connectionRefusedReason = (reason == null || reason == "") ? cCallCenterStartupUnknownServerError : reason;
 				}
-				log.Warn("[20261213120000] Controller registration refused by the CallCenter: " + reason);
+				log.Warn("[20261213113100] Controller registration refused by the CallCenter: " + reason);
 				return false;
 			}
 			string platform = GetResponseValue(xmlDoc, cCallCenterPlatformTag);
@@ -599,7 +599,7 @@ namespace CCRSAppSvr
 			callcenterRegistered = true;
 			DBUtils.EndAllOpenDBSessions(callcenterBootTime);
 			DBUtils.SetCCServerInfo(platform, platformVer);
-			log.Info("[20261213120001] Controller registered with the CallCenter, booted " + callcenterBootTime.ToString("s")
+			log.Info("[20261213113101] Controller registered with the CallCenter, booted " + callcenterBootTime.ToString("s")
 				+ ", schema version " + GlobalData.xmlSchemaVersion);
 			return true;
 		}

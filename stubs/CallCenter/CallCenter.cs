@@ -942,7 +942,6 @@ namespace CallCenterStandIn
 					else
 					{
 						SendControl("bad request (no Time)", "<BCMReq><Id>" + NewId() + "</Id><Shutdown>" + Now() + "</Shutdown></BCMReq>", false);
-						Print("note: the server's control thread is expected to end on a request without Time; its port stays closed until the next restart");
 					}
 					break;
 				case "sql":
