@@ -1,5 +1,6 @@
 # make test: builds the native stand-ins, the server, the service host and the call-center
-# stand-in, starts PostgreSQL with the schema (scripts/startdb.sh) and runs the tests under Mono.
+# stand-in, starts PostgreSQL with the schema (scripts/startdb.sh), makes the TLS certificate
+# pair (scripts/certs.sh) and runs the tests under Mono.
 LIB = $(CURDIR)/stubs/lib
 
 build:
@@ -10,6 +11,7 @@ build:
 
 test: build
 	scripts/startdb.sh
+	scripts/certs.sh
 	LD_LIBRARY_PATH=$(LIB) dotnet test -nologo tests/CCRSAppSvr.Tests
 
 .PHONY: build test

@@ -13,8 +13,8 @@ namespace CCRSAppSvr.Tests
 	/// </summary>
 	internal class TestCallCenter : IDisposable
 	{
-		public const string cRegistered = "<Registered><Success>1</Success></Registered><BootTime>1797150000</BootTime>"
-			+ "<PW>1,2,3,4,5,6,7,8,</PW><SchemaVersion><Major>2</Major><Minor>2</Minor><Build>0</Build><Revision>0</Revision>"
+		public static readonly string cRegistered = "<Registered><Success>1</Success></Registered><BootTime>1797150000</BootTime>"
+			+ "<PW>" + string.Join(",", Array.ConvertAll(FTEncrypt.Encrypt("secret"), b => b.ToString())) + ",</PW><SchemaVersion><Major>2</Major><Minor>2</Minor><Build>0</Build><Revision>0</Revision>"
 			+ "</SchemaVersion><Platform>Linux</Platform><PlatformVersion>1.0</PlatformVersion>";
 		private TcpListener m_listener = new TcpListener(IPAddress.Loopback, 2222);
 		private CCRSAppSvrConsole m_console = new CCRSAppSvrConsole();

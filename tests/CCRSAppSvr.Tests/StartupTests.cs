@@ -23,7 +23,7 @@ namespace CCRSAppSvr.Tests
 				Assert.Contains("<HstPort>2225</HstPort>", startup);
 				Assert.Contains("<CtrlPort>2223</CtrlPort>", startup);
 				Assert.NotNull(TestCallCenter.Connect(2223));
-				Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, CCRSAppSvrConsole.CCPwd);
+				Assert.Equal(FTEncrypt.Encrypt("secret"), CCRSAppSvrConsole.CCPwd);
 				Assert.Equal(new Version(2, 2, 0, 0), GlobalData.xmlSchemaVersion);
 			}
 		}
