@@ -98,6 +98,7 @@ namespace CCRSAppSvr
 			log.Init();
 			log.Info("[20041202113930] Starting CCRSAppSvrConsole V" + GlobalData.appSvrConnInfo.appSvrVersion.ToString());
 			log.Info("[20051007111500] Baseline " + GlobalData.appSvrConnInfo.appSvrBaseline);
+			new PGDBCleanupProcessor().start();
 			
 			try
 			{

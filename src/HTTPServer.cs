@@ -669,8 +669,9 @@ namespace CCRSAppSvr
 				{
 					lock(serverSocket)
 					{
-						serverSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
-						serverSocket.Close();
+						// Shutdown throws on a listening socket on Linux; it is closed all the same
+						try { serverSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both); }
+						finally { serverSocket.Close(); }
 						if (serverSocket.Connected)
 						{
 							_log.Error("[20041202113802] ShutdownSockets - Winsock error: " + Convert.ToString(System.Runtime.InteropServices.Marshal.GetLastWin32Error()));

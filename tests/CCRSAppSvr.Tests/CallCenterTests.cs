@@ -20,9 +20,16 @@ namespace CCRSAppSvr.Tests
 		private CCRSAppSvrConsole m_console = new CCRSAppSvrConsole();
 		private Thread m_main;
 
-		public TestCallCenter()
+		public TestCallCenter() : this(true)
+		{
+		}
+
+		/// <summary>Without startServer the test starts the server its own way.</summary>
+		public TestCallCenter(bool startServer)
 		{
 			m_listener.Start();
+			if (!startServer)
+				return;
 			m_main = new Thread(new ThreadStart(m_console.Start));
 			m_main.Start();
 		}
@@ -92,7 +99,8 @@ namespace CCRSAppSvr.Tests
 		public void Stop()
 		{
 			m_console.Stop();
-			m_main.Join(30000);
+			if (m_main != null)
+				m_main.Join(30000);
 		}
 
 		public void Dispose()
