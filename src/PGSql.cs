@@ -223,11 +223,19 @@ namespace PGSql
 			return new NpgsqlParameter();
 		}
 
+		/// <summary>
+		/// The rows of every statement, as libpq counts them: a SELECT counts the rows it returned.
+		/// </summary>
 		public int ExecuteNonQuery()
 		{
 			try
 			{
-				return Bind().ExecuteNonQuery();
+				NpgsqlCommand cmd = Bind();
+				cmd.ExecuteNonQuery();
+				int rows = 0;
+				foreach (NpgsqlStatement statement in cmd.Statements)
+					rows += (int)statement.Rows;
+				return rows;
 			}
 			catch (PostgresException e)
 			{
