@@ -16,6 +16,7 @@ namespace CCRSAppSvr.Tests
 	[Collection("Server")]
 	public class RealTimeTests
 	{
+		/// <summary>The body of the response to this request.</summary>
 		internal static string Post(int port, string request)
 		{
 			using (TcpClient client = TestCallCenter.Connect(port))
@@ -27,10 +28,20 @@ namespace CCRSAppSvr.Tests
 				StringBuilder text = new StringBuilder();
 				byte[] buf = new byte[4096];
 				int n;
-				while (text.ToString().IndexOf("0\r\n\r\n") < 0 && (n = ssl.Read(buf, 0, buf.Length)) > 0)
-					text.Append(Encoding.ASCII.GetString(buf, 0, n));
+				while ((n = ssl.Read(buf, 0, buf.Length)) > 0 && !text.Append(Encoding.ASCII.GetString(buf, 0, n)).ToString().EndsWith("\r\n0\r\n\r\n"))
+					;
 				return Dechunk(text.ToString());
 			}
+		}
+
+		internal static string Request(string body)
+		{
+			return "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body;
+		}
+
+		internal static string Query(int port, string body)
+		{
+			return Post(port, Request(body));
 		}
 
 		/// <summary>The body of a chunked response.</summary>
@@ -45,11 +56,6 @@ namespace CCRSAppSvr.Tests
 				i += size + 2;
 			}
 			return body.ToString();
-		}
-
-		internal static string Query(int port, string body)
-		{
-			return Post(port, "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
 		}
 
 		[Fact]
