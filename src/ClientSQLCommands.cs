@@ -70,12 +70,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_IDLE_SESSIONS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_IDLE_SESSIONS", conn, out reader, CommandType.Text,
-				"select start_idle, end_idle from agt_idle "
-				+ "where guid = :GUID and start_idle <= :QEND and (end_idle >= :QSTART or end_idle is null) "
-				+ "order by start_idle",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_IDLE_SESSIONS", conn, out reader, "start_idle, end_idle", "agt_idle",
+				"start_idle", "end_idle", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -95,12 +91,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_NOT_READY_SESSIONS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_NOT_READY_SESSIONS", conn, out reader, CommandType.Text,
-				"select start_not_ready, end_not_ready from agt_not_ready "
-				+ "where guid = :GUID and start_not_ready <= :QEND and (end_not_ready >= :QSTART or end_not_ready is null) "
-				+ "order by start_not_ready",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_NOT_READY_SESSIONS", conn, out reader, "start_not_ready, end_not_ready", "agt_not_ready",
+				"start_not_ready", "end_not_ready", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -108,12 +100,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_SUPER_MODE_SESSIONS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_SUPER_MODE_SESSIONS", conn, out reader, CommandType.Text,
-				"select start_super_mode, end_super_mode from agt_super_mode "
-				+ "where guid = :GUID and start_super_mode <= :QEND and (end_super_mode >= :QSTART or end_super_mode is null) "
-				+ "order by start_super_mode",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_SUPER_MODE_SESSIONS", conn, out reader, "start_super_mode, end_super_mode", "agt_super_mode",
+				"start_super_mode", "end_super_mode", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -121,12 +109,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_MONITOR_TIME_SESSIONS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_MONITOR_TIME_SESSIONS", conn, out reader, CommandType.Text,
-				"select start_monitor, end_monitor from agt_monitor_time "
-				+ "where guid = :GUID and start_monitor <= :QEND and (end_monitor >= :QSTART or end_monitor is null) "
-				+ "order by start_monitor",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_MONITOR_TIME_SESSIONS", conn, out reader, "start_monitor, end_monitor", "agt_monitor_time",
+				"start_monitor", "end_monitor", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -134,12 +118,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_SUPERVISED_SESSIONS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_SUPERVISED_SESSIONS", conn, out reader, CommandType.Text,
-				"select superid, ssid, start_supervised, end_supervised from agt_supervised_info "
-				+ "where guid = :GUID and start_supervised <= :QEND and (end_supervised >= :QSTART or end_supervised is null) "
-				+ "order by start_supervised",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_SUPERVISED_SESSIONS", conn, out reader, "superid, ssid, start_supervised, end_supervised", "agt_supervised_info",
+				"start_supervised", "end_supervised", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -148,12 +128,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_SS_SET_LOGINS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_SS_SET_LOGINS", conn, out reader, CommandType.Text,
-				"select ssid, dn, priority, logout_reason, login, logout from agt_ss_set "
-				+ "where guid = :GUID and login <= :QEND and (logout >= :QSTART or logout is null) "
-				+ "order by login",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_SS_SET_LOGINS", conn, out reader, "ssid, dn, priority, logout_reason, login, logout", "agt_ss_set",
+				"login", "logout", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -162,12 +138,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_AGT_SS_PC_LOGINS(IDbConnection conn, out IDataReader reader, Guid agtLogin, DateTime start, DateTime end)
 		{
-			return Query("GET_AGT_SS_PC_LOGINS", conn, out reader, CommandType.Text,
-				"select ssid, priority, logout_reason, login, logout from agt_ss_pc "
-				+ "where guid = :GUID and login <= :QEND and (logout >= :QSTART or logout is null) "
-				+ "order by login",
-				GlobalData.GetDBParam(cParamGuid, agtLogin), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_AGT_SS_PC_LOGINS", conn, out reader, "ssid, priority, logout_reason, login, logout", "agt_ss_pc",
+				"login", "logout", agtLogin, start, end);
 		}
 
 		/// <summary>
@@ -208,12 +180,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_SS_ALL_AGENTS_BUSY(IDbConnection conn, out IDataReader reader, Guid ss, DateTime start, DateTime end)
 		{
-			return Query("GET_SS_ALL_AGENTS_BUSY", conn, out reader, CommandType.Text,
-				"select start_busy, end_busy from ss_agt_busy_time "
-				+ "where guid = :GUID and start_busy <= :QEND and (end_busy >= :QSTART or end_busy is null) "
-				+ "order by start_busy",
-				GlobalData.GetDBParam(cParamGuid, ss), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_SS_ALL_AGENTS_BUSY", conn, out reader, "start_busy, end_busy", "ss_agt_busy_time",
+				"start_busy", "end_busy", ss, start, end);
 		}
 
 		/// <summary>
@@ -221,12 +189,8 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static int GET_SS_NO_AGENTS_TIME(IDbConnection conn, out IDataReader reader, Guid ss, DateTime start, DateTime end)
 		{
-			return Query("GET_SS_NO_AGENTS_TIME", conn, out reader, CommandType.Text,
-				"select start_no_agt, end_no_agt from ss_no_agt_time "
-				+ "where guid = :GUID and start_no_agt <= :QEND and (end_no_agt >= :QSTART or end_no_agt is null) "
-				+ "order by start_no_agt",
-				GlobalData.GetDBParam(cParamGuid, ss), GlobalData.GetDBParam(cParamStart, start),
-				GlobalData.GetDBParam(cParamEnd, end));
+			return Spans("GET_SS_NO_AGENTS_TIME", conn, out reader, "start_no_agt, end_no_agt", "ss_no_agt_time",
+				"start_no_agt", "end_no_agt", ss, start, end);
 		}
 
 		/// <summary>
@@ -252,6 +216,20 @@ namespace CCRSAppSvr
 				+ "where c.start_call <= :QEND and (c.end_call >= :QSTART or c.end_call is null) "
 				+ "order by c.start_call, c.guid, cc.start_conn, cc.conn_count, cc.guid",
 				GlobalData.GetDBParam(cParamStart, start), GlobalData.GetDBParam(cParamEnd, end));
+		}
+
+		/// <summary>
+		/// The rows of table for one guid whose span [startColumn, endColumn] overlaps the range,
+		/// an open span (NULL end) counting when it started by the range end; in start order.
+		/// </summary>
+		private static int Spans(string name, IDbConnection conn, out IDataReader reader, string columns, string table,
+			string startColumn, string endColumn, Guid guid, DateTime start, DateTime end)
+		{
+			return Query(name, conn, out reader, CommandType.Text,
+				"select " + columns + " from " + table + " where guid = :GUID and " + startColumn + " <= :QEND and ("
+				+ endColumn + " >= :QSTART or " + endColumn + " is null) order by " + startColumn,
+				GlobalData.GetDBParam(cParamGuid, guid), GlobalData.GetDBParam(cParamStart, start),
+				GlobalData.GetDBParam(cParamEnd, end));
 		}
 
 		/// <summary>

@@ -34,14 +34,9 @@ namespace CCRSAppSvr.Tests
 			}
 		}
 
-		internal static string Request(string body)
-		{
-			return "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body;
-		}
-
 		internal static string Query(int port, string body)
 		{
-			return Post(port, Request(body));
+			return Post(port, "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
 		}
 
 		/// <summary>The body of a chunked response.</summary>
