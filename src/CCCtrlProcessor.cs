@@ -141,6 +141,7 @@ namespace CCRSAppSvr
 						catch(System.IO.IOException ex)
 						{
 							log.Error("[20041202113647] CCCtrlProcessor caught IOException when reading from socket", ex);
+							acceptedCCSocket.Close();
 							continue;
 						}
 
@@ -253,9 +254,9 @@ namespace CCRSAppSvr
 										xmlText.WriteEndElement();	// BCMResp
 										xmlText.Flush();
 									}
-									catch(System.Net.Sockets.SocketException ex)
+									catch(System.IO.IOException ex)
 									{
-										log.Error("[20041202113652] CCCtrlProcessor caught SocketExcpetion when sending response to CallCenter", ex);
+										log.Error("[20041202113652] CCCtrlProcessor caught IOException when sending response to CallCenter", ex);
 									}
 								}
 
@@ -274,7 +275,7 @@ namespace CCRSAppSvr
 									}
 								}
 							}
-							catch (XmlException ex)
+							catch (Exception ex) when (ex is XmlException || ex is FormatException || ex is OverflowException)
 							{
 								log.Error("[20041202113654] CCCtrlProcessor - Error Processing XML From CallCenter", ex);
 								log.Error("[20041202113654] ------- Begin bad XML -------");
@@ -313,6 +314,8 @@ namespace CCRSAppSvr
 
 				ShutdownTcpListener();	
 				_server = null;			
+				if(acceptedCCSocket != null)
+					acceptedCCSocket.Close();
 			
 				log.Info("###########################################################");
 				log.Info("                  CCCtrlThread Exiting");

@@ -29,7 +29,7 @@ namespace CCRSAppSvr
 					NameValueCollection appConfig = (NameValueCollection)ConfigurationSettings.GetConfig("CCRSAppServer");
 					string configLoglevel = appConfig.Get("loglevel");
 					_logFileSizeInKBytes = Convert.ToUInt32(appConfig.Get("logsize"), 10) * 1024;
-					_logName = appConfig.Get("logname");
+					_logName = appConfig.Get("logname") ?? "CCRSAppServer.log";
 					switch (configLoglevel)
 					{
 						case "DEBUG"   :

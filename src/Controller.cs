@@ -329,7 +329,7 @@ namespace CCRSAppSvr
 		/// <returns>True if the send succeeded or false if the thread is shutting down</returns>
 		private bool SendStartupMessage()
 		{
-			TcpClient clt;
+			TcpClient clt = null;
 			IPAddress ipadr;
 			NetworkStream net;
 			Guid g1;
@@ -441,6 +441,11 @@ namespace CCRSAppSvr
 						failed = true;
 					}
 				}
+				finally
+				{
+					if(clt != null)
+						clt.Close();
+				}
 
 				// wait 
 				try
@@ -473,7 +478,7 @@ namespace CCRSAppSvr
 		/// <returns>True if the shutdown message sent to the callcenter or false if the send failed</returns>
 		private bool SendShutdownMessage()
 		{	
-			Socket s;
+			Socket s = null;
 			IPEndPoint ep;
 			IPAddress ipadr;
 			Guid g1;
@@ -530,6 +535,7 @@ namespace CCRSAppSvr
 
 					// We have a socket, let it drain before closing the connection
 					System.Threading.Thread.Sleep(1000);
+					failed = false;
 				}
 				else
 				{
@@ -548,9 +554,7 @@ namespace CCRSAppSvr
 				{
 					log.Info("[20041202113946] An error has occured connecting to the CallCenter", se);
 				}
-				// A connection error here still reports success, so callers are not told about a
-				// refused or failed connection during shutdown.
-				failed = false;
+				failed = true;
 			}
 			catch(ObjectDisposedException e)
 			{
@@ -561,6 +565,11 @@ namespace CCRSAppSvr
 			{
 				log.Error("[20041202113707] Unknown error connecting to the CallCenter for shutdown msg", e);
 				failed = true;
+			}
+			finally
+			{
+				if(s != null)
+					s.Close();
 			}
 			return !failed;
 		}

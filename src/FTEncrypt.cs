@@ -54,7 +54,7 @@ namespace CCRSAppSvr {
 			byte[] what = new byte[8];
 			System.Text.Encoding.ASCII.GetBytes(pwd, 0, pwd.Length, str, 0);
 			str[str.Length - 1] = 0;
-			if (ft_encrypt(what, str) != 0)
+			if (ft_encrypt(str, what) != 0)
 				return what;
 			else
 				return new byte[0];

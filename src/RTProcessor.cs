@@ -218,7 +218,8 @@ namespace CCRSAppSvr
 
 							do {
 								// Read from the buffered stream
-								if ((dataRead = ns.Read(btArray, 0, Math.Min(btArray.Length, bytesNeeded))) == 0)
+								// Until the length is known, each read adds to the length bytes read so far
+								if ((dataRead = ns.Read(btArray, totLen == 0 ? 4 - bytesNeeded : 0, Math.Min(btArray.Length, bytesNeeded))) == 0)
 								{
 									log.Debug("[20041202114108] Read ZERO bytes shutting dow the socket");
 									// we are done - port is closed
@@ -233,6 +234,8 @@ namespace CCRSAppSvr
 								if (_rtRawData.Length == 0 && totLen == 0 && dataRead > 0)
 								{
 									// This is the first data in the packet and we don't have total length yet
+									if ((bytesNeeded -= dataRead) > 0)
+										continue;
 									totLen = bytesNeeded = System.BitConverter.ToInt32(btArray, 0);
 									log.Debug("[20060321095400] RT Message Length " + totLen);
 									if (totLen < 0)
@@ -255,7 +258,7 @@ namespace CCRSAppSvr
 										bytesNeeded -= dataRead;
 									}
 								}
-							}while (_rtRawData.Length < totLen);
+							}while (bytesNeeded > 0);
 
 							if(_rtRawData.Length != totLen) 
 							{
@@ -332,6 +335,8 @@ namespace CCRSAppSvr
 				_rtXMLCCTime = DateTime.MinValue;
 				ShutdownTcpListener();
 				_server = null;
+				if (clientSocket != null)
+					clientSocket.Close();
 				log.Info("===========================================================");
 				log.Info("                  RTThread Exiting");
 				log.Info("===========================================================");
@@ -345,7 +350,7 @@ namespace CCRSAppSvr
 			// Check the last RT Recv time here, if it's greater than the timeout interval kill everything down...
 
 			TimeSpan ts = DateTime.Now - lastRTRecv;
-			if	(ts.Minutes > 0 || ts.Seconds > rtTimeout.Interval / 1000)
+			if	(ts.TotalSeconds > rtTimeout.Interval / 1000)
 			{
 				log.Error("[20041202113855] RealTime timeout occured at " + e.SignalTime.ToString("s") + ", ending all threads");
 				if (OnNoRTInfo != null)

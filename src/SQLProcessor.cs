@@ -155,6 +155,13 @@ namespace CCRSAppSvr
 						currentClient = _server.AcceptSocket();
 						log.Info("[20041202114006] SQLProcessor connected to remote: " + 
 							currentClient.RemoteEndPoint);
+						// Only the call center, on the address this port listens on, may write SQL
+						if(!((IPEndPoint)currentClient.RemoteEndPoint).Address.Equals(((IPEndPoint)_server.LocalEndpoint).Address))
+						{
+							log.Warn("[20261213150000] SQLProcessor refused a connection that is not from the call center");
+							currentClient.Close();
+							continue;
+						}
 
 					}
 
@@ -211,6 +218,10 @@ namespace CCRSAppSvr
 				log.Debug("###########################################################");
 				ShutdownTcpListener();
 				_server= null;
+				if(null != currentClient)
+				{
+					currentClient.Close();
+				}
 
 				log.Info("###########################################################");
 				log.Info("                  SQLThread Exiting");
@@ -570,7 +581,7 @@ namespace CCRSAppSvr
 						"when sending response to CallCenter", e);
 				}
 			}
-			catch(XmlException e)
+			catch(Exception e) when (e is XmlException || e is FormatException || e is OverflowException)
 			{
 				log.Error("[20041202113901] SQLProcessor - Error Processing XML From CallCenter",
 					e);
@@ -578,6 +589,11 @@ namespace CCRSAppSvr
 				log.Error(xml);
 				log.Error("[20041202113903] -------- End bad XML --------");
 				SendBadXMLResponse(stream);
+			}
+			catch(System.IO.IOException e)
+			{
+				log.Error("[20041202113900] SQLProcessor caught IOException " +
+					"when sending response to CallCenter", e);
 			}
 		}
 		private void SendBadXMLResponse(NetworkStream stream)
@@ -594,9 +610,9 @@ namespace CCRSAppSvr
 				GlobalData.BuildAppSvrRespBadReqXML(xmlText);
 				xmlText.Flush();
 			}
-			catch(System.Net.Sockets.SocketException e)
+			catch(System.IO.IOException e)
 			{
-				log.Error("[20041202113904] SQLProcessor caught SocketException " +
+				log.Error("[20041202113904] SQLProcessor caught IOException " +
 					"when sending bad xml response to CallCenter", e);
 			}
 		}

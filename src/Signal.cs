@@ -12,7 +12,8 @@ namespace CCRSAppSvr.Common
 		private enum SignumLinux { SIGINT = 2, SIGUSR1 = 10, SIGUSR2 = 12 };
 		// Win32 signal numbers
 		private enum SignumWin32 { SIGINT = 0 };
-		private delegate void MySignalEventHandler(int signum);
+		// Returns whether the signal was handled, as the Win32 console handler must
+		private delegate bool MySignalEventHandler(int signum);
 		[DllImport("libc", EntryPoint="signal")]
 		private static extern MySignalEventHandler signal(int signum, MySignalEventHandler handler);
 		[DllImport("kernel32.dll", EntryPoint="SetConsoleCtrlHandler")]
@@ -86,7 +87,7 @@ namespace CCRSAppSvr.Common
 				}
 		}
 		
-		private static void SigHandler(int signum)
+		private static bool SigHandler(int signum)
 		{
 			if (_platform == Platform.Linux)
 			{
@@ -122,9 +123,10 @@ namespace CCRSAppSvr.Common
 				case SignumWin32.SIGINT:
 					if (CtrlC != null)
 						CtrlC();
-					break;
+					return true;
 				}
 			}
+			return false;
 		}
 	}
 }

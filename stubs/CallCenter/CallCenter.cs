@@ -295,7 +295,7 @@ namespace CallCenterStandIn
 			Console.WriteLine("  --listen ADDR:PORT    where the server's Startup arrives (default 127.0.0.1:2222)");
 			Console.WriteLine("  --server-host ADDR    where the server's RT/Hst/control ports are (default 127.0.0.1)");
 			Console.WriteLine("  --scenario FILE       real-time scenario (default scenario.txt here or beside the exe)");
-			Console.WriteLine("  --rt-interval S       seconds between RT snapshots (default 10; the server's watchdog allows < 60)");
+			Console.WriteLine("  --rt-interval S       seconds between RT snapshots (default 10; the server's watchdog allows < 90)");
 			Console.WriteLine("  --no-rt               do not feed the RT port (until 'rtstart')");
 			Console.WriteLine("  --heartbeat-only      send zero-length RT frames instead of snapshots");
 			Console.WriteLine("  --sql FILE            send FILE's statements to the Hst port once, after the first registration");
@@ -955,7 +955,7 @@ namespace CallCenterStandIn
 					break;
 				case "rtstop":
 					rtStopped = true;
-					Print("RT feed stopped (connection kept open, nothing sent); the server's watchdog should fire 60-150 s after the last frame");
+					Print("RT feed stopped (connection kept open, nothing sent); the server's watchdog should fire 90-180 s after the last frame");
 					break;
 				case "rtstart":
 					rtStopped = false;

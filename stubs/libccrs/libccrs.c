@@ -3,9 +3,9 @@
  * P/Invoke. Written from the calls only (src/FTEncrypt.cs, src/HTTPProcessor.cs); it
  * provides just the two functions used there:
  *
- *   int ft_encrypt(unsigned char *out8, unsigned char *in)
- *     Password scramble for FTEncrypt.Encrypt: out8 receives 8 bytes, in is the
- *     NUL-terminated password. The 8 bytes are the first 8 bytes of SHA-256 of the
+ *   int ft_encrypt(unsigned char *in, unsigned char *out8)
+ *     Password scramble for FTEncrypt.Encrypt: in is the NUL-terminated password,
+ *     out8 receives 8 bytes. The 8 bytes are the first 8 bytes of SHA-256 of the
  *     password (deterministic, one-way). Returns 1 on success, 0 on failure.
  *
  *   int32_t convert_rsa_to_pvk(const char *inFileName, unsigned char *buf, int32_t capacity)
@@ -22,7 +22,7 @@
 #include <openssl/evp.h>
 #include <openssl/pem.h>
 
-int ft_encrypt(unsigned char *out8, unsigned char *in)
+int ft_encrypt(unsigned char *in, unsigned char *out8)
 {
     unsigned char md[EVP_MAX_MD_SIZE];
     unsigned int mdlen = 0;

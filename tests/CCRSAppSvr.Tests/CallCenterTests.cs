@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -54,14 +55,14 @@ namespace CCRSAppSvr.Tests
 			return client;
 		}
 
-		/// <summary>The next message of the server to the call center.</summary>
+		/// <summary>The next message of the server to the call center, up to the server's close.</summary>
 		public string Receive()
 		{
 			using (TcpClient client = Accept())
-				return ReadUntil(client.GetStream(), "</CCAppSvrReq>");
+				return new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd();
 		}
 
-		/// <summary>Answers the next Startup with these elements and closes, as the call center does.</summary>
+		/// <summary>Answers the next Startup with these elements and closes, as the call center does; the server closes too.</summary>
 		public string Register(string registration)
 		{
 			using (TcpClient client = Accept())
@@ -70,6 +71,8 @@ namespace CCRSAppSvr.Tests
 				string startup = ReadUntil(net, "</CCAppSvrReq>");
 				string id = startup.Substring(startup.IndexOf("<Id>") + 4, 38);
 				Send(net, "<BCMResp><Id>" + id + "</Id><Time>1797158630</Time><Startup>" + registration + "</Startup></BCMResp>");
+				client.Client.Shutdown(SocketShutdown.Send);
+				Assert.Equal(0, net.Read(new byte[1], 0, 1));
 				return startup;
 			}
 		}
@@ -137,9 +140,12 @@ namespace CCRSAppSvr.Tests
 				cc.Register(TestCallCenter.cRegistered);
 				using (TcpClient rt = TestCallCenter.Connect(2224))
 				using (TcpClient ctrl = TestCallCenter.Connect(2223))
+				using (TcpClient hst = TestCallCenter.Connect(2225))
 				{
 					NetworkStream net = ctrl.GetStream();
 					TestCallCenter.Send(net, "<BCMReq><Id>bad</Id><PWChanged>1,</PWChanged></BCMReq>");
+					Thread.Sleep(500);
+					TestCallCenter.Send(net, "<BCMReq><Id>bad</Id><Time>now</Time><PWChanged>1,</PWChanged></BCMReq>");
 					Thread.Sleep(500);
 					TestCallCenter.Send(net, "<BCMReq><Id>7</Id><Time>1797158630</Time><IPConflict>1</IPConflict></BCMReq>");
 					string reply = TestCallCenter.ReadUntil(net, "</CCAppSvrResp>");
@@ -155,6 +161,9 @@ namespace CCRSAppSvr.Tests
 
 					TestCallCenter.Send(net, "<BCMReq><Id>9</Id><Time>1797158630</Time><Shutdown>1797158630</Shutdown></BCMReq>");
 					Assert.Contains("<Startup>", cc.Register(TestCallCenter.cRegistered));
+					// the stopped workers closed the call center's connections
+					foreach (TcpClient closed in new TcpClient[] { rt, ctrl, hst })
+						Assert.Equal(0, closed.GetStream().Read(new byte[1], 0, 1));
 				}
 			}
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Text;
@@ -35,6 +36,20 @@ namespace CCRSAppSvr.Tests
 			using (TestCallCenter cc = new TestCallCenter())
 			{
 				cc.Register(TestCallCenter.cRegistered);
+				// a call center gone before its reply is written leaves the port serving
+				using (TcpClient gone = TestCallCenter.Connect(2225))
+				{
+					TestCallCenter.Send(gone.GetStream(), "<BCMReq><Id>req</Id><Time>1797158630</Time><SQLWrite>" + Stmt(1, "select pg_sleep(1)") + "</SQLWrite></BCMReq>");
+					gone.LingerState = new LingerOption(true, 0);
+				}
+				Thread.Sleep(1500);
+				// only the call center's address may write: a peer on another address is closed at once
+				using (TcpClient other = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+				{
+					other.Connect("127.0.0.1", 2225);
+					other.ReceiveTimeout = 10000;
+					Assert.Equal(0, other.GetStream().Read(new byte[1], 0, 1));
+				}
 				using (TcpClient hst = TestCallCenter.Connect(2225))
 				{
 					NetworkStream net = hst.GetStream();
@@ -48,6 +63,7 @@ namespace CCRSAppSvr.Tests
 					Assert.Contains("<ErrorType>1</ErrorType>", reply);
 
 					Assert.Contains("<BadReq>1</BadReq>", Write(net, "<SQLWrite><STMT><Id>6</Id></STMT></SQLWrite>"));
+					Assert.Contains("<BadReq>1</BadReq>", Write(net, "<SQLWrite>" + Stmt(0, "select 1").Replace("<Id>0", "<Id>x") + "</SQLWrite>"));
 				}
 			}
 		}

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
+using System.Timers;
 using CCRSAppSvr;
 using Xunit;
 
@@ -70,7 +73,10 @@ namespace CCRSAppSvr.Tests
 					using (TcpClient rt = TestCallCenter.Connect(2224))
 					{
 						byte[] frame = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data/rtframe.bin"));
-						rt.GetStream().Write(frame, 0, frame.Length);
+						// the length arrives in two pieces
+						rt.GetStream().Write(frame, 0, 2);
+						Thread.Sleep(300);
+						rt.GetStream().Write(frame, 2, frame.Length - 2);
 						Thread.Sleep(1000);
 
 						string doc = Query(18088, "QType=rt&KKPW=secret");
@@ -90,6 +96,26 @@ namespace CCRSAppSvr.Tests
 				http.StopHTTPServer();
 				http.Join();
 			}
+		}
+
+		[Fact]
+		public void WatchdogFiresOnceNinetySecondsPassWithoutAFrame()
+		{
+			RTProcessor rt = new RTProcessor(2224);
+			int fired = 0;
+			rt.OnNoRTInfo += delegate { fired++; };
+			BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+			typeof(RTProcessor).GetMethod("InitRTTimeout", flags).Invoke(rt, null);
+			FieldInfo lastRTRecv = typeof(RTProcessor).GetField("lastRTRecv", flags);
+			MethodInfo onRTTimeout = typeof(RTProcessor).GetMethod("OnRTTimeout", flags);
+			object[] elapsed = { null, FormatterServices.GetUninitializedObject(typeof(ElapsedEventArgs)) };
+
+			lastRTRecv.SetValue(rt, DateTime.Now.AddSeconds(-70));
+			onRTTimeout.Invoke(rt, elapsed);
+			Assert.Equal(0, fired);
+			lastRTRecv.SetValue(rt, DateTime.Now.AddHours(-1));
+			onRTTimeout.Invoke(rt, elapsed);
+			Assert.Equal(1, fired);
 		}
 
 		private static int Count(string text, string what)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Reflection;
 using CCRSAppSvr;
 using Xunit;
@@ -27,6 +28,36 @@ namespace CCRSAppSvr.Tests
 				Assert.Equal(new Version(2, 2, 0, 0), GlobalData.xmlSchemaVersion);
 			}
 		}
+		/// <summary>
+		/// A logging section without a log name: every logger still starts, on CCRSAppServer.log.
+		/// </summary>
+		[Fact]
+		public void LoggersStartWithoutALogNameSetting()
+		{
+			AppDomainSetup setup = new AppDomainSetup();
+			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+			setup.ConfigurationFile = Path.GetTempFileName();
+			File.WriteAllText(setup.ConfigurationFile, "<configuration><configSections><section name=\"CCRSAppServer\" "
+				+ "type=\"System.Configuration.NameValueSectionHandler, System\" /></configSections>"
+				+ "<CCRSAppServer><add key=\"loglevel\" value=\"INFO\" /></CCRSAppServer></configuration>");
+			AppDomain domain = AppDomain.CreateDomain("no logname", null, setup);
+			try
+			{
+				domain.DoCallBack(TwoLoggers);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+				File.Delete(setup.ConfigurationFile);
+			}
+		}
+
+		private static void TwoLoggers()
+		{
+			CCRSLogManager.GetLogger(typeof(Controller));
+			CCRSLogManager.GetLogger(typeof(HTTPServer));
+		}
+
 		/// <summary>
 		/// The database is accepted only between GlobalData.minDBVersion and the assembly version.
 		/// </summary>
