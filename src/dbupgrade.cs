@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Data;
 
@@ -105,11 +106,13 @@ namespace CCRSAppSvr
 		{
 			log.Info("[20051104130702] Updating call");
 			IDbCommand cmd = conn.CreateCommand();
-			// The call table is updated in place rather than reloaded with COPY. The reader stays
-			// open while each update runs on the same connection.
+			// The call table is updated in place rather than reloaded with COPY. The updates are
+			// gathered while reading and run once the reader is closed, as the connection carries
+			// one command at a time.
 			cmd.CommandText = "select guid, start_call, end_call, done_with_call from call where start_call <> '1970-01-01 00:00:00'";
 			cmd.CommandType = CommandType.Text;
 			IDataReader reader = cmd.ExecuteReader();
+			ArrayList updates = new ArrayList();
 			long count = 0;
 			while(reader.Read())
 			{
@@ -138,7 +141,7 @@ namespace CCRSAppSvr
 				// as a bytea literal.
 				sql = sql + " where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				updCmd.CommandText = sql;
-				updCmd.ExecuteNonQuery();
+				updates.Add(updCmd);
 
 				count++;
 				// This logs progress every 5000 rows, for example at 5000, 10000 and 15000. A
@@ -148,6 +151,9 @@ namespace CCRSAppSvr
 					log.Info("[20051104130703] processed " + count.ToString() + " call records");
 				}
 			}
+			reader.Close();
+			foreach (IDbCommand updCmd in updates)
+				updCmd.ExecuteNonQuery();
 
 		}
 		private static void UpdateCallConn204To205(IDbConnection conn)
@@ -157,6 +163,7 @@ namespace CCRSAppSvr
 			cmd.CommandText = "select guid, start_conn, end_conn from call_conn where start_conn <> '1970-01-01 00:00:00'";
 			cmd.CommandType = CommandType.Text;
 			IDataReader reader = cmd.ExecuteReader();
+			ArrayList updates = new ArrayList();
 			long count = 0;
 			while(reader.Read())
 			{
@@ -178,7 +185,7 @@ namespace CCRSAppSvr
 					updCmd.CommandText = "update call_conn set start_conn = '" + start_conn.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
-				updCmd.ExecuteNonQuery();
+				updates.Add(updCmd);
 
 				count++;
 				if ((count % 5000) == 0)
@@ -186,6 +193,9 @@ namespace CCRSAppSvr
 					log.Info("[20051104130705] processed " + count.ToString() + " call_conn records");
 				}
 			}
+			reader.Close();
+			foreach (IDbCommand updCmd in updates)
+				updCmd.ExecuteNonQuery();
 		}
 		private static void UpdateAgt204To205(IDbConnection conn)
 		{
@@ -194,6 +204,7 @@ namespace CCRSAppSvr
 			cmd.CommandText = "select guid, start_login, end_login from agt where start_login <> '1970-01-01 00:00:00'";
 			cmd.CommandType = CommandType.Text;
 			IDataReader reader = cmd.ExecuteReader();
+			ArrayList updates = new ArrayList();
 			long count = 0;
 			while(reader.Read())
 			{
@@ -213,7 +224,7 @@ namespace CCRSAppSvr
 					updCmd.CommandText = "update agt set start_login = '" + start_login.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
-				updCmd.ExecuteNonQuery();
+				updates.Add(updCmd);
 
 				count++;
 				if ((count % 5000) == 0)
@@ -221,6 +232,9 @@ namespace CCRSAppSvr
 					log.Info("[20051104130707] processed " + count.ToString() + " agent records");
 				}
 			}
+			reader.Close();
+			foreach (IDbCommand updCmd in updates)
+				updCmd.ExecuteNonQuery();
 
 		}
 		private static void UpdateSS204To205(IDbConnection conn)
@@ -230,6 +244,7 @@ namespace CCRSAppSvr
 			cmd.CommandText = "select guid, enable_start, enable_end from ss where enable_start <> '1970-01-01 00:00:00'";
 			cmd.CommandType = CommandType.Text;
 			IDataReader reader = cmd.ExecuteReader();
+			ArrayList updates = new ArrayList();
 			long count = 0;
 			while(reader.Read())
 			{
@@ -249,7 +264,7 @@ namespace CCRSAppSvr
 					updCmd.CommandText = "update ss set enable_start = '" + enable_start.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
-				updCmd.ExecuteNonQuery();
+				updates.Add(updCmd);
 
 				count++;
 				if ((count % 5000) == 0)
@@ -257,6 +272,9 @@ namespace CCRSAppSvr
 					log.Info("[20051104130709] processed " + count.ToString() + " ss records");
 				}
 			}
+			reader.Close();
+			foreach (IDbCommand updCmd in updates)
+				updCmd.ExecuteNonQuery();
 		}
 		private static void UpdateAgtWrap204To205(IDbConnection conn)
 		{
