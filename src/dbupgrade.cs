@@ -137,9 +137,9 @@ namespace CCRSAppSvr
 					sql = sql + ", done_with_call = '" + done_with_call.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") + "'";
 				}
 				// The row is matched on guid through a bytea cast of the string form of the key.
-				// This relies on GlobalData.ToByteAString producing text that PostgreSQL accepts
-				// as a bytea literal.
-				sql = sql + " where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+				// GlobalData.ToByteAString doubles each backslash, so the literal is an E'' string,
+				// which undoes that whatever standard_conforming_strings says.
+				sql = sql + " where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				updCmd.CommandText = sql;
 				updates.Add(updCmd);
 
@@ -178,12 +178,12 @@ namespace CCRSAppSvr
 					DateTime end_conn = reader.GetDateTime(2);
 					updCmd.CommandText = "update call_conn set start_conn = '" + start_conn.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "', end_conn = '" + end_conn.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				else
 				{
 					updCmd.CommandText = "update call_conn set start_conn = '" + start_conn.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				updates.Add(updCmd);
 
@@ -217,12 +217,12 @@ namespace CCRSAppSvr
 					DateTime end_login = reader.GetDateTime(2);
 					updCmd.CommandText = "update agt set start_login = '" + start_login.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "', end_login = '" + end_login.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				else
 				{
 					updCmd.CommandText = "update agt set start_login = '" + start_login.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				updates.Add(updCmd);
 
@@ -257,12 +257,12 @@ namespace CCRSAppSvr
 					DateTime enable_end = reader.GetDateTime(2);
 					updCmd.CommandText = "update ss set enable_start = '" + enable_start.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
 						+ "', enable_end = '" + enable_end.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				else
 				{
 					updCmd.CommandText = "update ss set enable_start = '" + enable_start.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") 
-						+ "' where guid = cast ('" + GlobalData.ToByteAString(guid) + "' as bytea)";
+						+ "' where guid = cast (E'" + GlobalData.ToByteAString(guid) + "' as bytea)";
 				}
 				updates.Add(updCmd);
 

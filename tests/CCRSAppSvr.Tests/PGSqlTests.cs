@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using CCRSAppSvr;
 using Npgsql;
 using PGSql;
@@ -191,6 +192,44 @@ namespace CCRSAppSvr.Tests
 						while (r.Read()) { }
 				});
 				Assert.Equal("ERROR:  division by zero", divide.Message);
+			}
+		}
+
+		[Fact]
+		public void UpgradeTo205RewritesEveryRowOnTheSameConnection()
+		{
+			string[] tables = { "agt", "call", "call_conn", "ss" };
+			string[] starts = { "start_login", "start_call", "start_conn", "enable_start" };
+			Guid[] guids = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
+			using (IDbConnection conn = m_db.Connection())
+			{
+				conn.Open();
+				for (int i = 0; i < tables.Length; i++)
+					Command(conn, CommandType.Text, "insert into " + tables[i] + " (guid, " + starts[i] + ") values (:GUID, :START)",
+						GlobalData.GetDBParam("GUID", guids[i]), GlobalData.GetDBParam("START", cTime.AddMilliseconds(500))).ExecuteNonQuery();
+
+				foreach (string step in new string[] { "UpdateAgt204To205", "UpdateCall204To205", "UpdateCallConn204To205", "UpdateSS204To205" })
+					typeof(DBUpgrade).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { conn });
+				// Each start is rewritten from host time to UTC and to the second, so a row the update
+				// reached has lost its half second.
+				for (int i = 0; i < tables.Length; i++)
+					Assert.Equal(new DateTime(cTime.Ticks).ToUniversalTime(), (DateTime)Row(conn, "select " + starts[i] + " from " + tables[i] + " where guid = :GUID",
+						GlobalData.GetDBParam("GUID", guids[i]))[0]);
+			}
+		}
+
+		[Fact]
+		public void ReinitDbClearsTheSkillSetTimeTables()
+		{
+			using (IDbConnection conn = m_db.Connection())
+			{
+				conn.Open();
+				Guid ss = Guid.NewGuid();
+				Command(conn, CommandType.Text, "select ss_all_agt_busy_start(:GUID, :START), ss_no_agt_avail_start(:GUID, :START)",
+					GlobalData.GetDBParam("GUID", ss), GlobalData.GetDBParam("START", cTime)).ExecuteNonQuery();
+				Command(conn, CommandType.Text, "select reinit_db()").ExecuteNonQuery();
+				Assert.Equal(new object[] { 0L, 0L },
+					Row(conn, "select (select count(*) from ss_agt_busy_time), (select count(*) from ss_no_agt_time)"));
 			}
 		}
 
