@@ -607,6 +607,8 @@ $_$
 CREATE OR REPLACE FUNCTION reinit_db() RETURNS void
     AS $$
 delete from ss;
+truncate table ss_agt_busy_time;
+truncate table ss_no_agt_time;
 truncate table agt;
 truncate table agt_ss_pc;
 truncate table agt_ss_set;

@@ -1083,6 +1083,8 @@ namespace CCRSAppSvr
 				cmd.CommandText = "CREATE OR REPLACE FUNCTION reinit_db() RETURNS void"
 					+ "\n    AS $$\n"
 					+ "delete from ss;\n"
+					+ "truncate table ss_agt_busy_time;\n"
+					+ "truncate table ss_no_agt_time;\n"
 					+ "truncate table agt;\n"
 					+ "truncate table agt_ss_pc;\n"
 					+ "truncate table agt_ss_set;\n"
