@@ -150,6 +150,8 @@ namespace CCRSAppSvr
 
 								_runOnce = _nextRunOnce;							
 
+								// A thread runs once, so each start takes a new one.
+								_thread = new Thread(new ThreadStart(ThreadProc));
 								_thread.Start();
 							}
 						}
@@ -182,12 +184,14 @@ namespace CCRSAppSvr
 					{
 						// The thread holds _lockSuspend from before Suspend until after it
 						// resumes; spin until it is actually suspended, because Resume before that
-						// would fail.
-						while ( (_thread.ThreadState & System.Threading.ThreadState.Suspended) == 0 )
+						// would fail. A timer tick may have resumed it already, and then it sees
+						// _shutdown and stops instead.
+						while ( (_thread.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.Stopped)) == 0 )
 						{
 							System.Threading.Thread.Sleep(0);
 						}
-						_thread.Resume();
+						if ( (_thread.ThreadState & System.Threading.ThreadState.Suspended) != 0 )
+							_thread.Resume();
 					}
 					else
 					{
@@ -206,27 +210,25 @@ namespace CCRSAppSvr
 		/// </summary>
 		public void Join()
 		{
-			lock(this)
-			{				
-				try
+			// Not under lock(this): the thread takes that lock in WaitForNextRun on its way out.
+			try
+			{
+				if (_thread != null)
 				{
-					if (_thread != null)
+					// Wait up to 30 seconds for a clean exit, then abort.
+					if (!_thread.Join((int)30000))
 					{
-						// Wait up to 30 seconds for a clean exit, then abort.
-						if (!_thread.Join((int)30000))
-						{
-							log.Warn("[20060116134600] DBCleanup thread did not exit nicely, Aborting");
-							_thread.Abort();
-							_thread = null;
-						}	
-					}
+						log.Warn("[20060116134600] DBCleanup thread did not exit nicely, Aborting");
+						_thread.Abort();
+						_thread = null;
+					}	
 				}
-				catch (ThreadStateException e)
-				{
-					// Join on a thread that was never started throws this; it is logged and
-					// otherwise ignored.
-					log.Debug("[20041202114035] Caught ThreadStateException", e);
-				}
+			}
+			catch (ThreadStateException e)
+			{
+				// Join on a thread that was never started throws this; it is logged and
+				// otherwise ignored.
+				log.Debug("[20041202114035] Caught ThreadStateException", e);
 			}
             log.Debug("[20041202114036] DBCleanupProcessor is stopped.");
 		}
@@ -605,9 +607,10 @@ namespace CCRSAppSvr
 		}
 
 		/// <summary>
-		/// Suspended and waiting states count as running; only Stopped or Unstarted do not.
+		/// Suspended and waiting states count as running; only Stopped or Unstarted do not, nor
+		/// a thread that Join aborted.
 		/// </summary>
-		public bool IsRunning { get { lock(this) return ( (int)_thread.ThreadState & (int)(ThreadState.Stopped | ThreadState.Unstarted) ) == 0; } }
+		public bool IsRunning { get { lock(this) return _thread != null && ( (int)_thread.ThreadState & (int)(ThreadState.Stopped | ThreadState.Unstarted) ) == 0; } }
 		
 		public bool RunOnce
 		{
