@@ -276,13 +276,14 @@ namespace CCRSAppSvr
 				cmd.CommandType = CommandType.StoredProcedure;
 				cmd.Parameters.Add(GlobalData.GetDBParam("DBNAME", "ccrs"));
 
-				IDataReader r = cmd.ExecuteReader();
-				// No row is treated like an error: -1, below both limits.
-				if (!r.Read())
-					return -1;
+				using (IDataReader r = cmd.ExecuteReader())
+				{
+					// No row is treated like an error: -1, below both limits.
+					if (!r.Read())
+						return -1;
 
-				val = r.GetInt64(0);
-				r.Close();
+					val = r.GetInt64(0);
+				}
 			}
 			catch (ThreadAbortException)
 			{
