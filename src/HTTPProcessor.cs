@@ -822,6 +822,12 @@ namespace CCRSAppSvr
                     }
                     query += lvoLine + "\r\n";
 
+                    // A blank line with no body to follow ends the request
+                    if (lvoLine.Length == 0 && conLen <= 0)
+                    {
+                        break;
+                    }
+
                     //End of the headers, read the body
                     if (lvoLine.Length == 0 && conLen > 0)
                     {
@@ -841,12 +847,15 @@ namespace CCRSAppSvr
                         }
 
                         iStatusIndicator = 100003;
-                        // A single Read may return fewer than conLen characters. The unread part
-                        // of cbuf then stays '\0'. IsComplete decides from the length, so the
-                        // result still counts as complete.
-                        reader.Read(cbuf, 0, cbuf.Length);
+                        // Reads until conLen characters have come or the client is gone. A short
+                        // body then fails the length check in IsComplete.
+                        int got = 0, n;
+                        while (got < cbuf.Length && (n = reader.Read(cbuf, got, cbuf.Length - got)) > 0)
+                        {
+                            got += n;
+                        }
                         iStatusIndicator = 100004;
-                        query += (lvoLine = new string(cbuf, 0, cbuf.Length));
+                        query += (lvoLine = new string(cbuf, 0, got));
 
                         break;
                     }
@@ -868,9 +877,8 @@ namespace CCRSAppSvr
                         iStatusIndicator = 100005;
                         int idx = lvoLine.IndexOf("Content-Length:");
 
-                        // idx + 16 skips "Content-Length:" plus exactly one space. A value with no
-                        // space loses its first digit.
-                        conLen = Int32.Parse(lvoLine.Substring(idx + 16, lvoLine.Length - 16 - idx));
+                        // idx + 15 skips "Content-Length:"; Parse skips the spaces before the value.
+                        conLen = Int32.Parse(lvoLine.Substring(idx + 15, lvoLine.Length - 15 - idx));
                         iStatusIndicator = 100006;
                     }
                 }
