@@ -384,6 +384,7 @@ namespace CCRSAppSvr
 					// thread.
 					if (IsStopped())
 					{
+						_shutdown = false;
 						currentHTTPThread = new Thread(new ThreadStart(ThreadFunc));
 						currentHTTPThread.Name = cHttpThreadName;
 						currentHTTPThread.Start();

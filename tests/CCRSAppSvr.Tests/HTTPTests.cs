@@ -63,5 +63,25 @@ namespace CCRSAppSvr.Tests
 				http.Join();
 			}
 		}
+
+		[Fact]
+		public void ServerStartsAgainAfterStop()
+		{
+			HTTPServer http = new HTTPServer(18091, true);
+			http.StartHTTPServer();
+			try
+			{
+				Assert.Contains("<Reason>", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
+				http.StopHTTPServer();
+				http.Join();
+				http.StartHTTPServer();
+				Assert.Contains("<Reason>", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
+			}
+			finally
+			{
+				http.StopHTTPServer();
+				http.Join();
+			}
+		}
 	}
 }
