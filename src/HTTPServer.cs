@@ -40,7 +40,7 @@ namespace CCRSAppSvr
 			if(rawQuIndex > 3)
 			{
 				rawQuery = query.Substring(rawQuIndex);
-				rawQuery.Trim();
+				rawQuery = rawQuery.Trim();
 				// '&' in the body becomes '_' so the body can be carried as one value without
 				// splitting into parameters.
 				rawQuery = rawQuery.Replace("&", "_");
@@ -228,7 +228,7 @@ namespace CCRSAppSvr
 			if(bRemoveEscSeq)
 			{
 				val = query.Substring(nextIndex, valLen);
-				if(val.IndexOf('%') > 0)
+				if(val.IndexOf('%') >= 0)
 				{
 					string str = "";
 					int begIndex = 0, endIndex = 0;
@@ -241,6 +241,9 @@ namespace CCRSAppSvr
 						begIndex = val.IndexOf('%', begIndex);
 						if(begIndex >= 0)
 						{
+							// an escape needs two hex digits after the '%'
+							if(begIndex + 2 >= val.Length || !Uri.IsHexDigit(val[begIndex + 1]) || !Uri.IsHexDigit(val[begIndex + 2]))
+								return false;
 							begIndex++;
 							str += val.Substring(endIndex, begIndex - endIndex - 1);
 							convStr += val[begIndex++];
@@ -564,9 +567,9 @@ namespace CCRSAppSvr
 						{
 							iStatusIndicator = 300004;
 							HTTPProcessor.SendServerBusyMessage(clientConnection, useSecureTransport);
-							if (clientConnection.Connected) { clientConnection.Close(); }
+							clientConnection.Close();
 							iStatusIndicator = 300005;
-							foreach (HTTPProcessor proc in _httpProcs) _log.Info("[20060801114500] Current Clients are " + 
+							foreach (HTTPProcessor proc in _httpProcs) if (proc != null) _log.Info("[20060801114500] Current Clients are " + 
 								proc.EndPoint);
 							Thread.Sleep(500);
 							continue;
