@@ -488,7 +488,9 @@ namespace CCRSAppSvr
         {
             bool connectedToCC, connectedToCCRefused, readCCDataFromDB;
             string connectionRefusedReason;
-            // The four flags are copied under one lock so that they come from the same moment.
+            DateTime newestDBData;
+            // The four flags and the newest data time are copied under one lock so that they come
+            // from the same moment.
             // Another thread can update them between the separate if tests below.
             lock (appSvrConnInfo)
             {
@@ -496,6 +498,7 @@ namespace CCRSAppSvr
                 connectedToCCRefused = appSvrConnInfo.connectedToCallCenterRefused;
                 readCCDataFromDB = appSvrConnInfo.readCCDataFromDB;
                 connectionRefusedReason = appSvrConnInfo.connectionRefusedReason;
+                newestDBData = appSvrConnInfo.newestDBData;
             }
             if (connectedToCC)
             {
@@ -510,7 +513,7 @@ namespace CCRSAppSvr
                     return connectionRefusedReason;
                 else return GlobalData.SevereErrorReasons.CCRefusedConnection;
             }
-            else if (appSvrConnInfo.newestDBData.Year <= 1970)
+            else if (newestDBData.Year <= 1970)
             {
                 return GlobalData.SevereErrorReasons.NoCCData;
             }
