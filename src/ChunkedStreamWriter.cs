@@ -88,7 +88,7 @@ namespace CCRSAppSvr
         }
         public override void Write(string data)
         {
-            if (data.Length == 0)
+            if (data == null || data.Length == 0)
             {
                 return;
             }
