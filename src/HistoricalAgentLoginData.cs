@@ -157,9 +157,7 @@ namespace CCRSAppSvr
 					// write start/end time
 					if( false == XMLTimeSpanElement.OutputXML( xmlText, "Time", strTime, ( "" != strEndTime ) ? strEndTime : "" ) )
 					{
-						// Unlike OutputPCData, a failed time element returns true here, leaving
-						// the SetLogin element open while the caller carries on.
-						return true;
+						return false;
 					}
 
 					// write out priority
