@@ -365,7 +365,7 @@ namespace CCRSAppSvr
 
 			// copy with a 32 bit boundary
 			int i;
-			fixed (byte *b = &buffer[0])
+			fixed (byte *b = buffer)
 			{
 				for (i = 0; i + 7 < count; i += 8)
 					*(double *)((byte *)unmanaged + (position + i)) = *(double *)(b + (offset + i));
@@ -422,7 +422,7 @@ namespace CCRSAppSvr
 
 		/// <summary>
 		/// Copies the first length bytes to the target in chunks of the given buffer's size, or 256
-		/// when it is null. Position is left unchanged.
+		/// when it is null or empty. Position is left unchanged.
 		/// </summary>
 		public unsafe void WriteTo(Stream stream, byte [] buffer)
 		{
@@ -432,7 +432,7 @@ namespace CCRSAppSvr
 
 			// create a temporary buffer
 			byte[] tempBuffer = buffer;
-			if (tempBuffer == null)
+			if (tempBuffer == null || tempBuffer.Length == 0)
 				tempBuffer = new byte[256];
 
 			// write to stream
