@@ -189,10 +189,10 @@ namespace CCRSAppSvr
 			if (dataLen == 0)
 				return true;
 
-			// Loop ends when the byte count in the length prefix is reached or the stream has at
-			// most one byte left. A short stream leaves intRead below dataLen, and the check after
-			// the loop then fails the read.
-			while (intRead < dataLen && stream.Position < stream.Length - 1) // less than the total byte count
+			// Loop ends when the byte count in the length prefix is reached or the stream has no
+			// bytes left. A short stream leaves intRead below dataLen, and the check after the
+			// loop then fails the read.
+			while (intRead < dataLen && stream.Position < stream.Length) // less than the total byte count
 			{
 				// Resize agent array if necessary
 				if (agentDataCount >= agentData.Length)

@@ -66,9 +66,9 @@ namespace CCRSAppSvr
 				return true;
 			}
 
-			// Stops at the declared length, or one byte before the stream end, whichever comes
-			// first. A short stream therefore ends here and fails the length check below.
-			while (totalRead < loadLength && stream.Position < stream.Length - 1)
+			// Stops at the declared length, or at the stream end, whichever comes first. A short
+			// stream therefore ends here and fails the length check below.
+			while (totalRead < loadLength && stream.Position < stream.Length)
 			{
 				if (agentDataCount >= agentData.Length)
 				{

@@ -136,9 +136,8 @@ namespace CCRSAppSvr
 				// there are no registrations
 				return true;
 			}
-			// Bounded both by the declared length and by the stream end, leaving one byte in
-			// reserve.
-			while (totalRead < loadLength && stream.Position < stream.Length-1)
+			// Bounded both by the declared length and by the stream end.
+			while (totalRead < loadLength && stream.Position < stream.Length)
 			{
 				if (skillsetDataCount >= skillsetData.Length)
 				{
