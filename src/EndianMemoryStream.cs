@@ -44,9 +44,8 @@ namespace CCRSAppSvr
 					"Could not read enough bytes for a uint");
 				return 0;
 			}
-			// The value is taken from buffer index 0, not offset, so a nonzero offset decodes
-			// stale bytes. Byte order follows the host, since BitConverter is used.
-			u = (uint)System.BitConverter.ToInt32(buffer, 0);
+			// Byte order follows the host, since BitConverter is used.
+			u = (uint)System.BitConverter.ToInt32(buffer, offset);
 			return u;
 		}
 
@@ -60,7 +59,7 @@ namespace CCRSAppSvr
 					"Could not read enough bytes for an int");
 				return 0;
 			}
-			i = System.BitConverter.ToInt32(buffer, 0);
+			i = System.BitConverter.ToInt32(buffer, offset);
 			return i;
 		}
 
@@ -74,7 +73,7 @@ namespace CCRSAppSvr
 					          "Could not read enough bytes for a ushort");
 				return 0;
 			}
-			u = (ushort)System.BitConverter.ToInt16(buffer, 0);
+			u = (ushort)System.BitConverter.ToInt16(buffer, offset);
 			return u;
 		}
 
@@ -88,7 +87,7 @@ namespace CCRSAppSvr
 					          "Could not read enough bytes for a short");
 				return 0;
 			}
-			s = System.BitConverter.ToInt16(buffer, 0);
+			s = System.BitConverter.ToInt16(buffer, offset);
 			return s;
 		}
 
