@@ -482,13 +482,16 @@ namespace CCRSAppSvr
 						// stream layout.
 						realTimeRawDataStream.Position = 0;
 						ccTime = realTimeRawDataStream.ReadTimeT();
-						// The section readers' return values are ignored here; only exceptions or
-						// XML generation failures lead to null.
-						rtSS.ReadFromStream(ref realTimeRawDataStream);
-						rtAgt.ReadFromStream(ref realTimeRawDataStream);
-						calls.ReadFromStream(ref realTimeRawDataStream);
-						rtCfgAgent.ReadFromStream(ref realTimeRawDataStream);
-						systemInfo.ReadFromStream(ref realTimeRawDataStream);
+						// A failed section leaves the stream misaligned for the sections after it,
+						// so it returns null like an exception or an XML generation failure.
+						if (!rtSS.ReadFromStream(ref realTimeRawDataStream) ||
+							!rtAgt.ReadFromStream(ref realTimeRawDataStream) ||
+							!calls.ReadFromStream(ref realTimeRawDataStream) ||
+							!rtCfgAgent.ReadFromStream(ref realTimeRawDataStream) ||
+							!systemInfo.ReadFromStream(ref realTimeRawDataStream))
+						{
+							return null;
+						}
 					}
 					else
 					{
