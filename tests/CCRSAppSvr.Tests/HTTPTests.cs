@@ -10,8 +10,10 @@ using Xunit;
 namespace CCRSAppSvr.Tests
 {
 	/// <summary>
-	/// How the HTTPS front end reads a request: headers, Content-Length and the body.
+	/// How the HTTPS front end reads a request: headers, Content-Length and the body. In the Server
+	/// collection, since all HTTPServers share one worker pool.
 	/// </summary>
+	[Collection("Server")]
 	public class HTTPTests
 	{
 		/// <summary>Sends the parts with a pause between them; returns the dechunked response body.</summary>
