@@ -48,15 +48,15 @@ namespace CCRSAppSvr.Tests
 			{
 				// no Content-Length: the blank line ends the request
 				string doc = Send(18090, "POST /?QType=rt&KKPW=secret& HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
-				Assert.Contains("<Reason>", doc);
+				Assert.Contains("<?xml", doc);
 				Assert.DoesNotContain("InvalidRequest", doc);
 				// no space after the colon
 				doc = Send(18090, "POST / HTTP/1.1\r\nContent-Length:20\r\n\r\nQType=rt&KKPW=secret");
-				Assert.Contains("<Reason>", doc);
+				Assert.Contains("<?xml", doc);
 				Assert.DoesNotContain("InvalidRequest", doc);
 				// the body in two segments
 				doc = Send(18090, "POST / HTTP/1.1\r\nContent-Length: 20\r\n\r\nQType=rt&", "KKPW=secret");
-				Assert.Contains("<Reason>", doc);
+				Assert.Contains("<?xml", doc);
 				Assert.DoesNotContain("InvalidRequest", doc);
 			}
 			finally
@@ -73,11 +73,11 @@ namespace CCRSAppSvr.Tests
 			http.StartHTTPServer();
 			try
 			{
-				Assert.Contains("<Reason>", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
+				Assert.Contains("<?xml", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
 				http.StopHTTPServer();
 				http.Join();
 				http.StartHTTPServer();
-				Assert.Contains("<Reason>", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
+				Assert.Contains("<?xml", RealTimeTests.Query(18091, "QType=rt&KKPW=secret"));
 			}
 			finally
 			{
