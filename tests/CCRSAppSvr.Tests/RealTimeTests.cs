@@ -19,15 +19,21 @@ namespace CCRSAppSvr.Tests
 	[Collection("Server")]
 	public class RealTimeTests
 	{
-		/// <summary>The body of the response to this request.</summary>
-		internal static string Post(int port, string request)
+		/// <summary>The body of the response to this request, sent in these parts with a pause between them.</summary>
+		internal static string Post(int port, params string[] request)
 		{
 			using (TcpClient client = TestCallCenter.Connect(port))
 			using (SslStream ssl = new SslStream(client.GetStream(), false, delegate { return true; }))
 			{
 				ssl.AuthenticateAsClient("localhost");
-				byte[] bytes = Encoding.ASCII.GetBytes(request);
-				ssl.Write(bytes, 0, bytes.Length);
+				for (int i = 0; i < request.Length; i++)
+				{
+					if (i > 0)
+						Thread.Sleep(300);
+					byte[] bytes = Encoding.ASCII.GetBytes(request[i]);
+					ssl.Write(bytes, 0, bytes.Length);
+					ssl.Flush();
+				}
 				StringBuilder text = new StringBuilder();
 				byte[] buf = new byte[4096];
 				int n;
