@@ -121,9 +121,8 @@ namespace CCRSAppSvr
 			int bytesRead2 = 0;
 
 			bytesRead = 0;
-			// The length prefix goes into its own 4-byte array, so offset must be 0 here or the
-			// read fails the range check.
-			int iLen = ReadInt32(lenBb, offset, out bytesRead2);
+			// The length prefix goes into its own 4-byte array; offset is for the string only.
+			int iLen = ReadInt32(lenBb, 0, out bytesRead2);
 			bytesRead = bytesRead2;
 
 			if (bytesRead2 != 4)
@@ -155,7 +154,7 @@ namespace CCRSAppSvr
 
 			bytesRead += bytesRead2;
 			// convert to a string
-			s1 = GlobalData.RemoveInvalidChars(buffer, iLen);
+			s1 = GlobalData.RemoveInvalidChars(buffer, offset, iLen);
 			return s1;
 		}
 		#endregion Nested Endian Reads

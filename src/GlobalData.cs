@@ -545,14 +545,14 @@ namespace CCRSAppSvr
             return ret;
         }
         /// <summary>
-        /// This reads at most length bytes, so length must not exceed buffer.Length. A zero byte is
+        /// This reads at most length bytes from offset, so they must lie within buffer. A zero byte is
         /// written as one space and then ends the scan, so "AB\0CD" gives "AB ". Any byte other
         /// than an ASCII letter or digit becomes a space.
         /// </summary>
-        public static string RemoveInvalidChars(byte[] buffer, int length)
+        public static string RemoveInvalidChars(byte[] buffer, int offset, int length)
         {
             string ret = "";
-            for (int i = 0; i < length; ++i)
+            for (int i = offset; i < offset + length; ++i)
             {
                 if (!arrayValidChars[buffer[i]])
                     ret += ' ';

@@ -31,6 +31,16 @@ namespace CCRSAppSvr.Tests
 		}
 
 		[Fact]
+		public void StringIsReadAtTheCallersOffset()
+		{
+			byte[] buffer = { 9, 9, 0, 0, 0, 0 };
+			int bytesRead;
+			Assert.Equal("ab", Stream(2, 0, 0, 0, (byte)'a', (byte)'b').ReadString(buffer, 2, out bytesRead));
+			Assert.Equal(6, bytesRead);
+			Assert.Equal(new byte[] { 9, 9, (byte)'a', (byte)'b', 0, 0 }, buffer);
+		}
+
+		[Fact]
 		public void AnEmptySlotEndingTheStreamIsReadAndCounted()
 		{
 			EndianMemoryStream stream = Stream(1, 0, 0, 0, 0);
