@@ -39,6 +39,24 @@ namespace CCRSAppSvr.Tests
 		}
 
 		[Fact]
+		public void EscapedTimesAreDecodedOrRejected()
+		{
+			HTTPServer http = new HTTPServer(18090, true);
+			http.StartHTTPServer();
+			try
+			{
+				string query = "QType=rpt&QStartDate=2026-12-13&QEndDate=2026-12-13&QEndTime=11:00:00&QDataType=agt&KKPW=secret&QStartTime=";
+				Assert.DoesNotContain("InvalidRequest", RealTimeTests.Query(18090, query + "%309%3A00:00"));
+				Assert.Contains("<Reason>InvalidRequest</Reason>", RealTimeTests.Query(18090, query + "09:00:0%"));
+			}
+			finally
+			{
+				http.StopHTTPServer();
+				http.Join();
+			}
+		}
+
+		[Fact]
 		public void ServerStartsAgainAfterStop()
 		{
 			HTTPServer http = new HTTPServer(18091, true);

@@ -31,10 +31,11 @@ namespace CCRSAppSvr.Tests
 		}
 
 		[Fact]
-		public void StringIsReadAtTheCallersOffset()
+		public void ReadsDecodeAtTheCallersOffset()
 		{
 			byte[] buffer = { 9, 9, 0, 0, 0, 0 };
 			int bytesRead;
+			Assert.Equal(7, Stream(7, 0, 0, 0).ReadInt32(buffer, 2, out bytesRead));
 			Assert.Equal("ab", Stream(2, 0, 0, 0, (byte)'a', (byte)'b').ReadString(buffer, 2, out bytesRead));
 			Assert.Equal(6, bytesRead);
 			Assert.Equal(new byte[] { 9, 9, (byte)'a', (byte)'b', 0, 0 }, buffer);
