@@ -90,7 +90,7 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.DEBUG)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, message);
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, message);
 			}		
 		}
 
@@ -98,9 +98,9 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.DEBUG)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, 
 					message + " Exception: " + t.GetType().FullName + " Message: " + t.Message); 
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_DEBUG, 0, 
 					t.StackTrace);
 			}
 		}
@@ -109,7 +109,7 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.INFO)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, message); 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, message); 
 			}
 		}
 
@@ -117,9 +117,9 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.INFO)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, 
 					message + " Exception: " + t.GetType().FullName + " Message: " + t.Message); 
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_INFO, 0, 
 					t.StackTrace);
 			}
 		}
@@ -128,7 +128,7 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.WARN)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, message); 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, message); 
 			}
 		}
 
@@ -136,9 +136,9 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.WARN)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, 
 					message + " Exception: " + t.GetType().FullName + " Message: " + t.Message); 
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_WARNING, 0, 
 					t.StackTrace);
 			}
 		}
@@ -147,7 +147,7 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.ERROR)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, message); 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, message); 
 			}
 		}
 
@@ -155,9 +155,9 @@ namespace CCRSAppSvr
 		{
 			if (m_level <= LogLevel.ERROR)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
 					message + " Exception: " + t.GetType().FullName + " Message: " + t.Message); 
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
 					t.StackTrace);
 			}
 		}
@@ -166,7 +166,7 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.FATAL)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, message); 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, message); 
 			}
 		}
 
@@ -174,9 +174,9 @@ namespace CCRSAppSvr
 		{ 
 			if (m_level <= LogLevel.FATAL)
 			{
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
 					message + " Exception: " + t.GetType().FullName + " Message: " + t.Message); 
-				NnuDiagAddLogEntry(m_handle, (byte)NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
+				NnuDiagAddLogEntry(m_handle, NNU_DIAG_LOG_TO_REGISTERED_FILE, NNU_DIAG_SEVERITY_ERROR, 0, 
 					t.StackTrace);
 			}
 		}
