@@ -428,7 +428,7 @@ namespace CCRSAppSvr
 				}
 			}
 
-			return 0;
+			return cNoError;
 		}
 
 		private bool VerifyOuterXML(XmlDocument xmlDoc, out string reqId,
@@ -535,7 +535,7 @@ namespace CCRSAppSvr
 				if(minutesMarker <= 18 && minutesMarker >= -2)
 				{
 					SendSQLResponse(xmlText,reqId,0,
-						"SQLProc rejected during Postgres vacuumdb",2);
+						"SQLProc rejected during Postgres vacuumdb",cDBConnError);
 					return;
 				}
 
@@ -623,14 +623,14 @@ namespace CCRSAppSvr
 		private bool SendSQLResponse(XmlTextWriter xmlText, string reqId,
 			long lastExecutedId)
 		{
-			return SendSQLResponse(xmlText, reqId, lastExecutedId, "", 0);
+			return SendSQLResponse(xmlText, reqId, lastExecutedId, "", cNoError);
 		}
 
 		private bool SendSQLResponse(XmlTextWriter xmlText, string reqId,
 			long lastExecutedId, int numRowsAffected)
 		{
 			return SendSQLResponse(xmlText, reqId, lastExecutedId,
-				true, numRowsAffected, "", 0);
+				true, numRowsAffected, "", cNoError);
 		}
 
 		private bool SendSQLResponse(XmlTextWriter xmlText, string reqId,
