@@ -682,25 +682,25 @@ namespace CCRSAppSvr
 				// get the platform type and version
 				ClientSQLCommands.GET_CCRSDB_VER(dbConn, out dbReader);
 				dbReader.Read();
-                Version temp =  new Version(dbReader.GetInt16(0), dbReader.GetInt16(1), dbReader.GetInt16(2));
-				log.Info("[20041202113951] GetCCServerInfo - Connected to DB Version: " + temp.ToString() );
+                Version dbVersion =  new Version(dbReader.GetInt16(0), dbReader.GetInt16(1), dbReader.GetInt16(2));
+				log.Info("[20041202113951] GetCCServerInfo - Connected to DB Version: " + dbVersion.ToString() );
 				// Only versions from minDBVersion to currentDBVersion are accepted. An older or
 				// newer database returns false, and the caller retries every 15 seconds.
-				if( temp < GlobalData.minDBVersion )
+				if( dbVersion < GlobalData.minDBVersion )
 				{
 					log.Error("[20051007100300] GetCCServerInfo - Require DB Version at least: " + GlobalData.minDBVersion.ToString());
 					return false;
 				}
-				else if( temp > GlobalData.currentDBVersion )
+				else if( dbVersion > GlobalData.currentDBVersion )
 				{
 					log.Info("[20051007163000] GetCCServerInfo - DB Version newer than CCRS Current : " + GlobalData.currentDBVersion.ToString());
 					return false;
 				}
-				else if( temp < GlobalData.currentDBVersion )
+				else if( dbVersion < GlobalData.currentDBVersion )
 				{
 					// This version of CCRS supports earlier DB Versions, but they should
 					// be seemlessly upgraded
-					if( temp.Major == 2 && temp.Minor == 0 && temp.Build == 4 )
+					if( dbVersion.Major == 2 && dbVersion.Minor == 0 && dbVersion.Build == 4 )
 					{
 						if( DBUpgrade.From204To205(dbConn) == false )
 						{
@@ -709,11 +709,11 @@ namespace CCRSAppSvr
 						else
 						{
 							// 2.0.4 has been upgraded to 2.0.5
-							temp = new Version(2,0,5);
+							dbVersion = new Version(2,0,5);
 						}
 					}
 
-					if( temp.Major == 2 && temp.Minor == 0 && temp.Build == 5 )
+					if( dbVersion.Major == 2 && dbVersion.Minor == 0 && dbVersion.Build == 5 )
 					{
 						if( DBUpgrade.From205To206(dbConn) == false )
 						{
@@ -722,7 +722,7 @@ namespace CCRSAppSvr
 						else
 						{
 							// 2.0.5 has been upgraded to 2.0.6
-							temp = new Version(2,0,6);
+							dbVersion = new Version(2,0,6);
 						}
 					}
 				}
