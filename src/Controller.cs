@@ -332,7 +332,7 @@ namespace CCRSAppSvr
 			TcpClient clt = null;
 			IPAddress ipadr;
 			NetworkStream net;
-			Guid g1;
+			Guid msgId;
 			bool failed = true;
 			while(!_shutdown)
 			{
@@ -349,12 +349,12 @@ namespace CCRSAppSvr
 					net = clt.GetStream();
 
 					// send the startup message
-					g1 = System.Guid.NewGuid();
+					msgId = System.Guid.NewGuid();
 					XmlTextWriter xmlText = new XmlTextWriter(net, System.Text.Encoding.ASCII);
 					xmlText.Formatting = Formatting.Indented;
 					xmlText.Indentation = 0;
 
-					BuildStartupMessage(xmlText, g1);
+					BuildStartupMessage(xmlText, msgId);
 					xmlText.Flush();
 					log.Info("[20041202113937] Controller sent Startup message to CallCenter");
 
@@ -481,7 +481,7 @@ namespace CCRSAppSvr
 			Socket s = null;
 			IPEndPoint ep;
 			IPAddress ipadr;
-			Guid g1;
+			Guid msgId;
 			bool failed = true;
 
 			try
@@ -521,7 +521,7 @@ namespace CCRSAppSvr
 
 					// send the shutdown message
 
-					g1 = System.Guid.NewGuid();
+					msgId = System.Guid.NewGuid();
 					// The socket is switched back to blocking because NetworkStream needs a
 					// blocking socket.
 					s.Blocking = true;
@@ -529,7 +529,7 @@ namespace CCRSAppSvr
 					XmlTextWriter xmlText = new XmlTextWriter(stream, System.Text.Encoding.ASCII);
 					xmlText.Formatting = Formatting.Indented;
 					xmlText.Indentation = 0;
-					BuildShutdownMessage(xmlText, g1);
+					BuildShutdownMessage(xmlText, msgId);
 					xmlText.Flush();
 					log.Info("[20041202113944] Controller sent Shutdown message to CallCenter");
 
