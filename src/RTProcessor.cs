@@ -355,8 +355,7 @@ namespace CCRSAppSvr
 				log.Error("[20041202113855] RealTime timeout occured at " + e.SignalTime.ToString("s") + ", ending all threads");
 				if (OnNoRTInfo != null)
 				{
-					NoRTInfoEventArgs olvtEvent = new NoRTInfoEventArgs(e.SignalTime);
-					OnNoRTInfo(this, olvtEvent);
+					OnNoRTInfo(this, new NoRTInfoEventArgs(e.SignalTime));
 				}
 				
 				KillTimer();
