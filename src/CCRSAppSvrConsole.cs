@@ -60,11 +60,11 @@ namespace CCRSAppSvr
 		[STAThread]
 		static void Main(string[] args)
 		{
-			CCRSAppSvrConsole ccRSAppSvrConsole = new CCRSAppSvrConsole();
+			CCRSAppSvrConsole console = new CCRSAppSvrConsole();
 			Common.Signal.AddCtrlCHandler(new Common.Signal.SignalEventHandler(CtrlCHandler));
 			Common.Signal.AddUsr1SigHandler(new Common.Signal.SignalEventHandler(Usr1SigHandler));
 			Common.Signal.AddUsr2SigHandler(new Common.Signal.SignalEventHandler(Usr2SigHandler));
-			ccRSAppSvrConsole.Start();	// Doesn't return until we exit!
+			console.Start();	// Doesn't return until we exit!
 			
 			log.Info("###########################################################");
 			log.Info("                  Main exiting");
