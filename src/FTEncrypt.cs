@@ -50,12 +50,12 @@ namespace CCRSAppSvr {
 		/// </summary>
 		public static byte[] Encrypt(string pwd)
 		{
-			byte[] str = new byte[System.Text.Encoding.ASCII.GetByteCount(pwd.ToCharArray(), 0, pwd.Length) + 1];
-			byte[] what = new byte[8];
-			System.Text.Encoding.ASCII.GetBytes(pwd, 0, pwd.Length, str, 0);
-			str[str.Length - 1] = 0;
-			if (ft_encrypt(str, what) != 0)
-				return what;
+			byte[] pwdBytes = new byte[System.Text.Encoding.ASCII.GetByteCount(pwd.ToCharArray(), 0, pwd.Length) + 1];
+			byte[] encPwd = new byte[8];
+			System.Text.Encoding.ASCII.GetBytes(pwd, 0, pwd.Length, pwdBytes, 0);
+			pwdBytes[pwdBytes.Length - 1] = 0;
+			if (ft_encrypt(pwdBytes, encPwd) != 0)
+				return encPwd;
 			else
 				return new byte[0];
 		}
