@@ -72,7 +72,7 @@ namespace CCRSAppSvr
 		/// which is returned.</param>
 		public static CCRSLogger GetLogger(Type type) 
 		{
-			CCRSLogger tmp = null;
+			CCRSLogger logger = null;
 			lock(_logLock)
 			{
 				if (loggers == null) 
@@ -80,16 +80,16 @@ namespace CCRSAppSvr
 					loggers = new Hashtable();
 				}
 				
-				tmp = loggers[type.FullName] as CCRSLogger;
-				if (tmp == null)	
+				logger = loggers[type.FullName] as CCRSLogger;
+				if (logger == null)	
 				{
 					GetNNUConfig();
-					tmp = new CCRSLogger(type, _logLevel);
-					tmp.InitLogger(_logName, _logFileSizeInKBytes);
-					loggers[type.FullName] = tmp;
+					logger = new CCRSLogger(type, _logLevel);
+					logger.InitLogger(_logName, _logFileSizeInKBytes);
+					loggers[type.FullName] = logger;
 				}
 			}
-			return tmp;
+			return logger;
 		}
 
 		/// <summary>
@@ -98,7 +98,7 @@ namespace CCRSAppSvr
 		/// </summary>
 		public static void ToggleDebugLogLevel()
 		{
-			CCRSLogger tmp = null;
+			CCRSLogger logger = null;
 			lock(_logLock)
 			{
 				if ((loggers != null)&&(_logLevelOriginal != CCRSLogger.LogLevel.DEBUG))
@@ -113,10 +113,10 @@ namespace CCRSAppSvr
 					}
 
 					//refine all loggers
-					foreach (string logger in loggers.Keys)
+					foreach (string typeName in loggers.Keys)
 					{
-						tmp = loggers[logger] as CCRSLogger;
-						tmp.SetLogLevel(_logLevel);
+						logger = loggers[typeName] as CCRSLogger;
+						logger.SetLogLevel(_logLevel);
 					}
 				}
 			}
