@@ -113,8 +113,7 @@ namespace CCRSAppSvr
 								log.Debug("[20060104131700] CCRSAppSvr got CC connection shutdown");
 								if(ctrl != null)
 								{
-									DateTime dtNow = DateTime.Now;
-									ctrl.ShutdownCCConn(dtNow, notifyCCOfShutdown);
+									ctrl.ShutdownCCConn(DateTime.Now, notifyCCOfShutdown);
 								}
 								notifyCCOfShutdown = true;
 								_shutdownCCConn    = false;

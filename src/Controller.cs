@@ -880,8 +880,7 @@ namespace CCRSAppSvr
 
 			log.Info("[20041202113952] Controller received NoRTInfo event at " + rtInfo.ToString() );
 			log.Debug("[20041202114028] OnNoRTInfo: calling OnThreadShutdown()...");
-			DateTime dt = DateTime.Now;
-			OnThreadShutdown(dt, true);
+			OnThreadShutdown(DateTime.Now, true);
 						
 			// wait for supervisor restart the ctrlchnl
 			Thread.Sleep(30000);
