@@ -38,7 +38,7 @@ namespace CCRSAppSvr
 			// Start.
 			_nextCleanupInterval = _cleanupInterval = 3600000;
 			_dbNotify = false;
-			_intervalTimer = new System.Timers.Timer((double)_cleanupInterval);
+			_intervalTimer = new System.Timers.Timer(_cleanupInterval);
 			// One tick per wait: WaitForNextRun restarts the timer each time, so the next interval
 			// starts only after a pass ends.
 			_intervalTimer.AutoReset = false;
@@ -146,7 +146,7 @@ namespace CCRSAppSvr
 								_shutdown = false;
 
 								_cleanupInterval = _nextCleanupInterval;
-								_intervalTimer.Interval = (double)_cleanupInterval;
+								_intervalTimer.Interval = _cleanupInterval;
 
 								_runOnce = _nextRunOnce;							
 
@@ -216,7 +216,7 @@ namespace CCRSAppSvr
 				if (_thread != null)
 				{
 					// Wait up to 30 seconds for a clean exit, then abort.
-					if (!_thread.Join((int)30000))
+					if (!_thread.Join(30000))
 					{
 						log.Warn("[20060116134600] DBCleanup thread did not exit nicely, Aborting");
 						_thread.Abort();
@@ -611,7 +611,7 @@ namespace CCRSAppSvr
 		/// Suspended and waiting states count as running; only Stopped or Unstarted do not, nor
 		/// a thread that Join aborted.
 		/// </summary>
-		public bool IsRunning { get { lock(this) return _thread != null && ( (int)_thread.ThreadState & (int)(ThreadState.Stopped | ThreadState.Unstarted) ) == 0; } }
+		public bool IsRunning { get { lock(this) return _thread != null && ( _thread.ThreadState & (ThreadState.Stopped | ThreadState.Unstarted) ) == 0; } }
 		
 		public bool RunOnce
 		{
