@@ -22,7 +22,7 @@ namespace CCRSAppSvr
 		}
 
 		/// <summary>
-		/// Closes agents, then supervisor sessions, then calls, and stops at the first step that
+		/// Closes agents, then skill-set sessions, then calls, and stops at the first step that
 		/// fails, so later steps do not run once an earlier one reports false. The failing step is
 		/// named in the log.
 		/// </summary>
