@@ -180,7 +180,7 @@ namespace CCRSAppSvr
 			// The leading Int32 is the byte count of everything that follows, including each
 			// one-byte presence flag. Every read below adds its size to intRead so the total can
 			// be checked against this count.
-			int count, dataLen = (int) stream.ReadInt32(buffer, 0, out intSize), intRead = 0;
+			int dataLen = stream.ReadInt32(buffer, 0, out intSize), intRead = 0;
 
 			// Records are overwritten in place from index 0 on every read. Array slots past the
 			// new count keep old data, but Count hides them.
