@@ -73,8 +73,8 @@ namespace CCRSAppSvr {
 
 			// Unlike the agent readers, this Int32 is treated as the byte length of the call block
 			// that follows, not a record count.
-			int       numCalls = stream.ReadInt32( lpBuf, 0, out numBytesRead );
-			if ( numCalls == 0 )
+			int       loadLength = stream.ReadInt32( lpBuf, 0, out numBytesRead );
+			if ( loadLength == 0 )
 				return( true );
 			// Counts only the bytes of the records, not the leading length field.
 			int totalBytesRead = 0;
@@ -84,7 +84,7 @@ namespace CCRSAppSvr {
 
 			// Records are read until the announced byte total is reached. A record straddling the
 			// limit is read whole, overshooting the total.
-			while (totalBytesRead < numCalls && stream.Position < stream.Length-1) {
+			while (totalBytesRead < loadLength && stream.Position < stream.Length-1) {
 				data = new BinaryCallData();
 
 				data.accessId		    = stream.ReadUInt16( lpBuf, 0, out numBytesRead );
@@ -159,8 +159,8 @@ namespace CCRSAppSvr {
 
 			// Any mismatch between bytes consumed and the announced length fails the read, whether
 			// short or overshooting; records already added stay in callData.
-			if ( totalBytesRead != numCalls ) {
-				log.Error("[20041202113807] Invalid data read size, " + totalBytesRead + " - should have read " +  numCalls );
+			if ( totalBytesRead != loadLength ) {
+				log.Error("[20041202113807] Invalid data read size, " + totalBytesRead + " - should have read " +  loadLength );
 				return( false );
 			}
 
