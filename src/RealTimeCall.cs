@@ -188,25 +188,25 @@ namespace CCRSAppSvr {
 				return( false );
 			}
 
-			NameIdData data2 = new NameIdData();
+			NameIdData nameId = new NameIdData();
 
 			// skillset name
 			if ( data.skillsetId > 0 ) {
-				data2.Initialize((int)data.skillsetId, skillsets.GetSkillsetNameById( data.skillsetId ), NameIdData._enNameIdType.SkillSet);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.skillsetId, skillsets.GetSkillsetNameById( data.skillsetId ), NameIdData._enNameIdType.SkillSet);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 
 			// Connected DN & its type
 			if ( data.connectedDn1.Length > 0 && data.dnType1 != GlobalData.rtDNType.enDNTypeUnused && data.dnType1 != GlobalData.rtDNType.enDNTypeMAX ) {
-				data2.Initialize((int)data.dnType1, data.connectedDn1, NameIdData._enNameIdType.DNInfo);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.dnType1, data.connectedDn1, NameIdData._enNameIdType.DNInfo);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 
 			if ( data.connectedDn2.Length > 0 && data.dnType2 != GlobalData.rtDNType.enDNTypeUnused && data.dnType2 != GlobalData.rtDNType.enDNTypeMAX ) {
-				data2.Initialize((int)data.dnType2, data.connectedDn2, NameIdData._enNameIdType.DNInfo);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.dnType2, data.connectedDn2, NameIdData._enNameIdType.DNInfo);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 
@@ -224,15 +224,15 @@ namespace CCRSAppSvr {
 
 			// Agent Names
 			if ( data.agentId1 > 0 ) {
-				data2.Initialize((int)data.agentId1, agents.GetAgentNameById( data.agentId1 ), NameIdData._enNameIdType.CallAgent);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.agentId1, agents.GetAgentNameById( data.agentId1 ), NameIdData._enNameIdType.CallAgent);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 		
 
 			if ( data.agentId2 > 0 ) {
-				data2.Initialize((int)data.agentId2, agents.GetAgentNameById( data.agentId2 ), NameIdData._enNameIdType.CallAgent);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.agentId2, agents.GetAgentNameById( data.agentId2 ), NameIdData._enNameIdType.CallAgent);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 
@@ -250,8 +250,8 @@ namespace CCRSAppSvr {
 
 			// Previous skillsetname
 			if ( data.prevSkillsetId > 0 ) {
-				data2.Initialize((int)data.prevSkillsetId, skillsets.GetSkillsetNameById( data.prevSkillsetId ), NameIdData._enNameIdType.PrevSkillSet);
-				if ( data2.OutputData( xmlText ) == false )
+				nameId.Initialize((int)data.prevSkillsetId, skillsets.GetSkillsetNameById( data.prevSkillsetId ), NameIdData._enNameIdType.PrevSkillSet);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 
