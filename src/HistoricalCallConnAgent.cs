@@ -82,10 +82,10 @@ namespace CCRSAppSvr
 													nLoop += GlobalData.nBlobAgtInfoBytesPerEntry )
 			{
 				// get agent id
-				agtId					= (int)agtInfo[ nLoop+c_indexAgtId ];
+				agtId					= agtInfo[ nLoop+c_indexAgtId ];
 				// The two id bytes are big-endian: bytes 0x01, 0x2C give 1*256 + 44 = 300.
 				agtId				<<= 8; // '<<=' concatenates LEFT to RIGHT (RIGHT is LSB, MSB is LHS)
-				agtId				|= (int)agtInfo[ nLoop+c_indexAgtId+1 ];
+				agtId				|= agtInfo[ nLoop+c_indexAgtId+1 ];
 
 				byte	ssid		= agtInfo[ nLoop+c_indexSS ];				
 

@@ -119,7 +119,7 @@ namespace CCRSAppSvr {
 				//
 				// Skillset name
 				if (callData.skillsetId > 0) {
-					data.Initialize((int)callData.skillsetId, skillsets.GetSkillsetNameById(callData.skillsetId), NameIdData._enNameIdType.SkillSet);
+					data.Initialize(callData.skillsetId, skillsets.GetSkillsetNameById(callData.skillsetId), NameIdData._enNameIdType.SkillSet);
 					if ( data.OutputData( xmlText ) == false )
 						return( false );
 				}

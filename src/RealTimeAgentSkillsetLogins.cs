@@ -94,7 +94,7 @@ namespace CCRSAppSvr {
 
 				//
 				// Skillset
-				data.Initialize((int)elem.skillsetId, skillsets.GetSkillsetNameById(elem.skillsetId), NameIdData._enNameIdType.SkillSet);
+				data.Initialize(elem.skillsetId, skillsets.GetSkillsetNameById(elem.skillsetId), NameIdData._enNameIdType.SkillSet);
 				if ( data.OutputData( xmlText ) == false )
 					return( false );
 

@@ -192,7 +192,7 @@ namespace CCRSAppSvr {
 
 			// skillset name
 			if ( data.skillsetId > 0 ) {
-				nameId.Initialize((int)data.skillsetId, skillsets.GetSkillsetNameById( data.skillsetId ), NameIdData._enNameIdType.SkillSet);
+				nameId.Initialize(data.skillsetId, skillsets.GetSkillsetNameById( data.skillsetId ), NameIdData._enNameIdType.SkillSet);
 				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
@@ -224,14 +224,14 @@ namespace CCRSAppSvr {
 
 			// Agent Names
 			if ( data.agentId1 > 0 ) {
-				nameId.Initialize((int)data.agentId1, agents.GetAgentNameById( data.agentId1 ), NameIdData._enNameIdType.CallAgent);
+				nameId.Initialize(data.agentId1, agents.GetAgentNameById( data.agentId1 ), NameIdData._enNameIdType.CallAgent);
 				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
 		
 
 			if ( data.agentId2 > 0 ) {
-				nameId.Initialize((int)data.agentId2, agents.GetAgentNameById( data.agentId2 ), NameIdData._enNameIdType.CallAgent);
+				nameId.Initialize(data.agentId2, agents.GetAgentNameById( data.agentId2 ), NameIdData._enNameIdType.CallAgent);
 				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
@@ -250,7 +250,7 @@ namespace CCRSAppSvr {
 
 			// Previous skillsetname
 			if ( data.prevSkillsetId > 0 ) {
-				nameId.Initialize((int)data.prevSkillsetId, skillsets.GetSkillsetNameById( data.prevSkillsetId ), NameIdData._enNameIdType.PrevSkillSet);
+				nameId.Initialize(data.prevSkillsetId, skillsets.GetSkillsetNameById( data.prevSkillsetId ), NameIdData._enNameIdType.PrevSkillSet);
 				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 			}
