@@ -111,7 +111,7 @@ namespace CCRSAppSvr
 					break;
 				default:
 					log.Error( "[20050617093100] Unrecognized call type " + callType.ToString() );
-					xmlText.WriteElementString("CallType", (string)"");
+					xmlText.WriteElementString("CallType", "");
 					break;
 			}
 
@@ -144,7 +144,7 @@ namespace CCRSAppSvr
 					break;
 				default:
 					log.Error( "[20050617093200] Unrecognized device type " + devType.ToString() );
-					xmlText.WriteElementString( c_strDevTypeTag, (string)"");
+					xmlText.WriteElementString( c_strDevTypeTag, "");
 					break;
 			}
 
@@ -213,7 +213,7 @@ namespace CCRSAppSvr
 					break;
 				default:
 					log.Error( "[20050617093201] Unrecognized connection reason " + connReason.ToString() );
-					xmlText.WriteElementString( "Reason", (string)"");
+					xmlText.WriteElementString( "Reason", "");
 					break;
 
 			}
