@@ -167,7 +167,7 @@ namespace CCRSAppSvr
 					HistoricalCallConnSkillSetPriorities histConnSSPriorities = new HistoricalCallConnSkillSetPriorities();
 
 					// A failed Initialize is only logged and output goes on.
-					if( !histConnSSPriorities.Initialize( m_guidId.ToString() ) )
+					if( !histConnSSPriorities.Initialize( m_guidId ) )
 					{
 						log.Error( "[200406251318] Initialize failed." );
 					}
@@ -184,7 +184,7 @@ namespace CCRSAppSvr
 				{
 					HistoricalCallConnSkillSetAppliedCallerInputRule histConnSSAppliedCallerInputRule	=	new HistoricalCallConnSkillSetAppliedCallerInputRule();
 
-					if( !histConnSSAppliedCallerInputRule.Initialize( m_guidId.ToString() ) )
+					if( !histConnSSAppliedCallerInputRule.Initialize( m_guidId ) )
 					{
 						log.Error( "[200406251319] Initialize failed." );
 					}
