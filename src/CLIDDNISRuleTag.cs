@@ -27,19 +27,19 @@ namespace CCRSAppSvr
 		/// <summary>
 		/// Initializes the Config Tag
 		/// </summary>
-		/// <param name="nLine">line contact is using.  Call type will be restricted.</param>
+		/// <param name="szLine">line contact is using.  Call type will be restricted.</param>
 		/// <param name="szCLID">CLID for this domain.</param>
 		/// <param name="szDNIS">range of DNIS values for this domain.</param>
-		public bool Initialize(string nLine, string szCLID, string szDNIS)
+		public bool Initialize(string szLine, string szCLID, string szDNIS)
 		{						
-			if(nLine == "" && szCLID == null && szDNIS == null)
+			if(szLine == "" && szCLID == null && szDNIS == null)
 			{
 				log.Error("[200303061448] CLIDDNISRuleTag.Initialize All Params Invalid");
 				return false;
 			}
 			else
 			{ 
-				if (nLine != "") m_strLine = nLine.ToString(); else m_strLine = "";
+				if (szLine != "") m_strLine = szLine.ToString(); else m_strLine = "";
 				if(szCLID != null) m_strCLID	= szCLID; else m_strCLID	= "";
 				if(szDNIS != null) m_strDNIS	= szDNIS; else m_strDNIS	= "";
 			}
