@@ -144,9 +144,9 @@ namespace CCRSAppSvr
             if (m_clidRuleLine!=0 || !m_clidRuleClid.Equals("") || !m_clidRuleDnis.Equals(""))
 			{
 				// Add in new clid/dnis information
-				CLIDDNISRuleTag cartLine = new CLIDDNISRuleTag();
-				cartLine.Initialize ((m_clidRuleLine).ToString(), m_clidRuleClid, m_clidRuleDnis);
-				if (!cartLine.OutputData(xmlText)) return false;
+				CLIDDNISRuleTag clidDnisRule = new CLIDDNISRuleTag();
+				clidDnisRule.Initialize ((m_clidRuleLine).ToString(), m_clidRuleClid, m_clidRuleDnis);
+				if (!clidDnisRule.OutputData(xmlText)) return false;
 			}
 
 
