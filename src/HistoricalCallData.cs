@@ -160,30 +160,30 @@ namespace CCRSAppSvr
                     // FinalDiscReason element at all.
                     switch(Convert.ToByte(m_finalDisconnectReason))
                     {
-                        case 0:
+                        case (byte)GlobalData.dbDiscReason.enHangUp:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonManualHangUp);
                             break;
-                        case 1:
+                        case (byte)GlobalData.dbDiscReason.enRtgStep:
                             // Code 1 uses a literal here instead of one of the named constants
                             // above.
                             xmlText.WriteElementString(c_strDisconnectReasonTag, "RtgStep");
                             break;
-                        case 2:
+                        case (byte)GlobalData.dbDiscReason.enEndRtgTbl:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonEndRtgTbl);
                             break;
-                        case 3:
+                        case (byte)GlobalData.dbDiscReason.enVMDisc:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonVMDisc);
                             break;
-                        case 7:
+                        case (byte)GlobalData.dbDiscReason.enErrRecover:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonErrRecover);
                             break;
-                        case 4:
+                        case (byte)GlobalData.dbDiscReason.enIPDelete:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonIPDisc);
                             break;
-                        case 5:
+                        case (byte)GlobalData.dbDiscReason.enCallbackAgentFail:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonCBAgtFail);
                             break;
-                        case 6:
+                        case (byte)GlobalData.dbDiscReason.enCallbackCallerFail:
                             xmlText.WriteElementString(c_strDisconnectReasonTag, c_strDiscReasonCBCallerFail);
                             break;
                         default:
