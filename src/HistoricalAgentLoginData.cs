@@ -180,25 +180,25 @@ namespace CCRSAppSvr
 					{
 						switch( logoutReason )
 						{
-							case 0:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutNotOut:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutNotOut );
 								break;
-							case 2:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutManual:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutManual );
 								break;
-							case 3:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutForced:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutForced );
 								break;
-							case 4:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutAuto:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutAuto );
 								break;
-							case 5:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutShutdown:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strShutdown );
 								break;
-							case 6:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutUnconfigSkset:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strSSUnconfig );
 								break;
-							case 1:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutErr:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutErr );
 								break;
 							// Unknown codes are logged and mapped to ErrorRecovery, the same text
@@ -325,25 +325,25 @@ namespace CCRSAppSvr
 					{
 						switch( logoutReason )
 						{
-							case 0:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutNotOut:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutNotOut );
 								break;
-							case 2:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutManual:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutManual );
 								break;
-							case 3:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutForced:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutForced );
 								break;
-							case 4:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutAuto:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutAuto );
 								break;
-							case 5:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutShutdown:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strShutdown );
 								break;
-							case 6:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutUnconfigSkset:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strSSUnconfig );
 								break;
-							case 1:
+							case (byte)GlobalData.ccrsAgtLogoutReason.enLogoutErr:
 								xmlText.WriteElementString( c_strLogoutReasonTag, c_strLogoutErr );
 								break;
 							default:
