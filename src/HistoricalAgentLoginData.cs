@@ -20,7 +20,7 @@ namespace CCRSAppSvr
 		{
 			// An empty id is refused before any field is set, so a later OutputData works with
 			// default (empty) id and range values.
-			if( true == guidId.Equals( new Guid( "00000000-0000-0000-0000-000000000000" ) ) )
+			if( true == guidId.Equals( GlobalData.g_guidNull ) )
 			{
 				log.Error( "[200303050927] HistoricalAgentLoginData.Initialize Invalid Id" );
 				return false;
