@@ -212,10 +212,10 @@ namespace CCRSAppSvr
                     // NULL read as 0, gives an empty Method element and a log entry.
                     switch (rtgMethod)
                     {
-                        case 1:
+                        case (byte)GlobalData.ccrsRtgMethodType.enRtgMethodLeastBusy:
                             xmlText.WriteElementString(c_strRptSSRtgMethodTag, c_strRptSSRtgMethodLeastBusyValue);
                             break;
-                        case 2:
+                        case (byte)GlobalData.ccrsRtgMethodType.enRtgMethodPriority:
                             xmlText.WriteElementString(c_strRptSSRtgMethodTag, c_strRptSSRtgMethodPriorityValue);
                             break;
                         default:
