@@ -57,7 +57,7 @@ namespace CCRSAppSvr
 
             IDataReader rdrData = null;
             IDataReader rdrLines = null;
-            IDataReader rdrMWI = null;
+            IDataReader rdrNoAgents = null;
             IDataReader rdrACB = null;
             IDataReader rdrAgents = null;
 
@@ -282,21 +282,19 @@ namespace CCRSAppSvr
                     rdrACB.Close();
 
                     // get Agent-idle time (none have logged in)
-                    rval = ClientSQLCommands.GET_SS_NO_AGENTS_TIME (m_dbConnection, out rdrMWI, ssGuid, m_queryStart, m_queryEnd);
+                    rval = ClientSQLCommands.GET_SS_NO_AGENTS_TIME (m_dbConnection, out rdrNoAgents, ssGuid, m_queryStart, m_queryEnd);
                     if (rval<0)
                     {
                         // generic error, only logged
                         log.Error ("[200305291058] HistoricalSkillSetData.OutputData GetLines");
                     }
-                    // The reader variable named for MWI is reused here for the no-agents-logged-in
-                    // spans.
-                    while (rdrMWI.Read())
+                    while (rdrNoAgents.Read())
                     {
                         // Start is a required field to have been entered
                         DateTime niadbtime;
-                        if (!rdrMWI.IsDBNull(0))
+                        if (!rdrNoAgents.IsDBNull(0))
                         {
-                            niadbtime = rdrMWI.GetDateTime(0);
+                            niadbtime = rdrNoAgents.GetDateTime(0);
                             niadbtime = niadbtime.ToLocalTime();
                             // The ACB string variables are reused for the idle span; they are
                             // reassigned on every row, so no value carries over between rows.
@@ -306,9 +304,9 @@ namespace CCRSAppSvr
                             acbStart = "";
 
                         // End is NOT required to have been entered
-				        if (!rdrMWI.IsDBNull(1))
+				        if (!rdrNoAgents.IsDBNull(1))
 				        {
-					        niadbtime = rdrMWI.GetDateTime(1);
+					        niadbtime = rdrNoAgents.GetDateTime(1);
 						    niadbtime = niadbtime.ToLocalTime();
 						    acbEnd = niadbtime.ToString("s");
 				        }
@@ -321,7 +319,7 @@ namespace CCRSAppSvr
 	            	        return false;
             	        }
                     }
-                    rdrMWI.Close();
+                    rdrNoAgents.Close();
 
                     // end this skillset
                     xmlText.WriteEndElement();
@@ -339,9 +337,9 @@ namespace CCRSAppSvr
                 {
                     rdrLines.Close();
                 }
-                if (rdrMWI != null && !rdrMWI.IsClosed)
+                if (rdrNoAgents != null && !rdrNoAgents.IsClosed)
                 {
-                    rdrMWI.Close();
+                    rdrNoAgents.Close();
                 }
                 if (rdrACB != null && !rdrACB.IsClosed)
                 {
