@@ -47,7 +47,7 @@ namespace CCRSAppSvr
 			// in the finally block; m_dbConnection is never closed here.
 			IDbConnection		dbConnection		= GlobalData.GetDBConn( );
 
-			short				shortValue;
+			short				superId;
 			short				userId;
 			string				name;
 			bool				boolSuper;
@@ -462,7 +462,7 @@ namespace CCRSAppSvr
 
 					// SSLogin added tag
 
-					shortValue	= 0;
+					superId	= 0;
 					byte ssId	= 0;
 
 					// This reuses dataReaderSuper, which was closed above; the supervised list is
@@ -480,12 +480,12 @@ namespace CCRSAppSvr
 						{
 							// Both values reset to 0 for each row when null, so a null column
 							// never carries a value over from the previous row.
-							shortValue	= dataReaderSuper.GetInt16(
+							superId	= dataReaderSuper.GetInt16(
 											(int) GlobalData.SQLSPROC.AGTSUPERVISEDSUPERID.GETSUPERVISED );
 						}
 						else
 						{
-							shortValue	= 0;
+							superId	= 0;
 						}
 
 						if( false == dataReaderSuper.IsDBNull( 
@@ -525,7 +525,7 @@ namespace CCRSAppSvr
 
 						xmlText.WriteStartElement("SupervisedInfo" );
 
-						xmlText.WriteElementString( c_strSuperIdTag, shortValue.ToString( ) );
+						xmlText.WriteElementString( c_strSuperIdTag, superId.ToString( ) );
 
 						// An ssId of 0 means none was recorded, so SSId is left out.
 						if( ssId > 0 )
