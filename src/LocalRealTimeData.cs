@@ -245,7 +245,7 @@ namespace CCRSAppSvr
 		/// Expected size of the system block: 1-byte flag + notify time_t + queue count + error
 		/// time_t + 28 bytes of stats = 1+4+4+4+28 = 41.
 		/// </summary>
-		private readonly int		sizeOfBinarySystemData =  // 13
+		private readonly int		sizeOfBinarySystemData =
 			1 + 4 + 4 + 4 + Marshal.SizeOf(new CallStats());
 		#endregion member variables
 
