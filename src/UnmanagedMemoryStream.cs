@@ -309,8 +309,7 @@ namespace CCRSAppSvr
 		private static unsafe void* Alloc(int size)
 		{
 			log.Info ("[20060316125800] ALLOC " + size);
-			void* _internalBuffer = malloc(size);
-			return _internalBuffer;
+			return malloc(size);
 		}
 
 		private static unsafe void Free(void* val)
