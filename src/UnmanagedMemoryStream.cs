@@ -325,10 +325,10 @@ namespace CCRSAppSvr
 		private static unsafe void* Realloc(void* val, int size)
 		{
 			log.Info ("[20060316125800] REALLOC " + size);
-			void* _internalBuffer = realloc(val, size);
-			if (_internalBuffer == (void *) 0)
+			void* newBuffer = realloc(val, size);
+			if (newBuffer == (void *) 0)
 				throw new OutOfMemoryException("System is out of memory!!!!!!!!!!!!");
-			return _internalBuffer;
+			return newBuffer;
 		}
 
 		/// <summary>
