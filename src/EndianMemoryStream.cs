@@ -36,7 +36,6 @@ namespace CCRSAppSvr
 
 		public uint ReadUInt32(byte[] buffer, int offset, out int bytesRead)
 		{
-			uint u = 0;
 			bytesRead = Read(buffer, offset, 4);
 			if (bytesRead != 4)
 			{
@@ -45,13 +44,11 @@ namespace CCRSAppSvr
 				return 0;
 			}
 			// Byte order follows the host, since BitConverter is used.
-			u = (uint)System.BitConverter.ToInt32(buffer, offset);
-			return u;
+			return (uint)System.BitConverter.ToInt32(buffer, offset);
 		}
 
 		public int ReadInt32(byte[] buffer, int offset, out int bytesRead)
 		{
-			int i = 0;
 			bytesRead = Read(buffer, offset, 4);
 			if (bytesRead != 4)
 			{
@@ -59,13 +56,11 @@ namespace CCRSAppSvr
 					"Could not read enough bytes for an int");
 				return 0;
 			}
-			i = System.BitConverter.ToInt32(buffer, offset);
-			return i;
+			return System.BitConverter.ToInt32(buffer, offset);
 		}
 
 		public ushort ReadUInt16(byte[] buffer, int offset, out int bytesRead)
 		{
-			ushort u = 0;
 			bytesRead = Read(buffer, offset, 2);
 			if (bytesRead != 2)
 			{
@@ -73,13 +68,11 @@ namespace CCRSAppSvr
 					          "Could not read enough bytes for a ushort");
 				return 0;
 			}
-			u = (ushort)System.BitConverter.ToInt16(buffer, offset);
-			return u;
+			return (ushort)System.BitConverter.ToInt16(buffer, offset);
 		}
 
 		public short ReadInt16(byte[] buffer, int offset, out int bytesRead)
 		{
-			short s = 0;
 			bytesRead = Read(buffer, offset, 2);
 			if (bytesRead != 2)
 			{
@@ -87,8 +80,7 @@ namespace CCRSAppSvr
 					          "Could not read enough bytes for a short");
 				return 0;
 			}
-			s = System.BitConverter.ToInt16(buffer, offset);
-			return s;
+			return System.BitConverter.ToInt16(buffer, offset);
 		}
 
 		public DateTime ReadTimeT()
