@@ -84,8 +84,7 @@ namespace CCRSAppSvr
 
 		public DateTime ReadTimeT()
 		{
-			uint u = ReadUInt32();
-			return GlobalData.ConvertTimeTToDateTime(u);
+			return GlobalData.ConvertTimeTToDateTime(ReadUInt32());
 		}
 
 		public DateTime ReadTimeT(byte[] buffer, int offset, out int bytesRead)
