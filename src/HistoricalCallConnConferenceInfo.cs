@@ -101,7 +101,7 @@ namespace CCRSAppSvr
 
 				// The start time follows the 16-byte call id at offset 16, and the end time sits
 				// at offset 20.
-				timeStart	=	GlobalData.SecInBytesToDateTime( ref confInfo, indexArray + c_indexCallId + c_lenCallId );
+				timeStart	=	GlobalData.SecInBytesToDateTime( ref confInfo, indexArray + c_indexTimeStart );
 				timeEnd		=	GlobalData.SecInBytesToDateTime( ref confInfo, indexArray + c_indexTimeEnd );
 
 				xmlText.WriteStartElement( c_strConfInfoTag );
