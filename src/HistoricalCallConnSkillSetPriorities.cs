@@ -17,7 +17,7 @@ namespace CCRSAppSvr
 
 		/// <summary>
 		/// Each entry is a 1-byte priority, a 4-byte set time at offset 1 and a 1-byte reason at
-		/// offset 5; the last constant holds the reason length despite its name.
+		/// offset 5.
 		/// </summary>
 		private const int		c_indexPriority			= 0;
 		private const int		c_lenPriority			= 1;
@@ -26,7 +26,7 @@ namespace CCRSAppSvr
 		private const int		c_lenTimePriSet			= 4;
 
 		private const int		c_indexReason			= c_indexTimePriSet + c_lenTimePriSet;
-		private const int		c_lenTimeEnd			= 1;
+		private const int		c_lenReason				= 1;
 
 
 		private static readonly CCRSLogger log = CCRSLogManager.GetLogger(typeof(HistoricalCallConnSkillSetPriorities)); 
