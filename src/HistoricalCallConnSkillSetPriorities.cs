@@ -56,22 +56,22 @@ namespace CCRSAppSvr
 
 		public bool OutputData( XmlTextWriter xmlText, ref byte [] ssPriInfo, ref int numEntries )
 		{
-			byte			wPriority;
+			byte			priority;
 			DateTime		timePriSet;
-			byte			wReason;
+			byte			reason;
 
 			for( int indexPriInfo=0; indexPriInfo<numEntries * GlobalData.nBlobSSPriorityInfoBytesPerEntry;
 				indexPriInfo += GlobalData.nBlobSSPriorityInfoBytesPerEntry )
 			{
-				wPriority		=	ssPriInfo[ indexPriInfo ];
+				priority		=	ssPriInfo[ indexPriInfo ];
 				timePriSet		=	GlobalData.SecInBytesToDateTime( ref ssPriInfo, indexPriInfo + c_indexTimePriSet );
-				wReason			=	ssPriInfo[ indexPriInfo + c_indexReason ];
+				reason			=	ssPriInfo[ indexPriInfo + c_indexReason ];
 
 				xmlText.WriteStartElement( c_strPriorityInfoTag );
-				xmlText.WriteElementString("Priority", wPriority.ToString()  );
+				xmlText.WriteElementString("Priority", priority.ToString()  );
 				xmlText.WriteElementString(c_strTimeSetTag, timePriSet.ToString("s") );
 
-				switch( wReason )
+				switch( reason )
 				{
 					case (byte)GlobalDefs.eSSPriorityReason.kOriginalValue:
 						xmlText.WriteElementString("Reason", c_strReasonOriginalValue );
@@ -88,7 +88,7 @@ namespace CCRSAppSvr
 					// Unknown reason codes are logged and written as an empty Reason element, so
 					// each entry still has a Reason tag.
 					default:
-						log.Error( "[20050617093300] Unrecognized reason " + wReason.ToString() );
+						log.Error( "[20050617093300] Unrecognized reason " + reason.ToString() );
 						xmlText.WriteElementString("Reason", "");
 						break;
 				}
