@@ -38,9 +38,6 @@ namespace CCRSAppSvr
         #region Main Method to Retrieve Data
         public bool OutputData(XmlTextWriter xmlText)
         {
-            // This instance is never used; the static OutputXML is called directly.
-            XMLVersionElement tmpVersionElement = new XMLVersionElement();
-
             xmlText.WriteStartElement(cSystemInfoTag);
             
             {
