@@ -98,7 +98,7 @@ namespace CCRSAppSvr {
 		//----------------------------------------------------------------------
 		public bool GetRealTimeXml(ref RealTimeCall calls, ref RealTimeSkillset skillsets, XmlTextWriter xmlText) {
 			// One NameIdData is reused for every call; Initialize overwrites it each time.
-			NameIdData		data = new NameIdData();
+			NameIdData		nameId = new NameIdData();
 
 			for ( int i=0; i < agentCalls.Count; i++ ) {
 				CallData			 elem;
@@ -119,8 +119,8 @@ namespace CCRSAppSvr {
 				//
 				// Skillset name
 				if (callData.skillsetId > 0) {
-					data.Initialize(callData.skillsetId, skillsets.GetSkillsetNameById(callData.skillsetId), NameIdData._enNameIdType.SkillSet);
-					if ( data.OutputData( xmlText ) == false )
+					nameId.Initialize(callData.skillsetId, skillsets.GetSkillsetNameById(callData.skillsetId), NameIdData._enNameIdType.SkillSet);
+					if ( nameId.OutputData( xmlText ) == false )
 						return( false );
 				}
 					

@@ -80,7 +80,7 @@ namespace CCRSAppSvr {
 
 		//----------------------------------------------------------------------
 		public bool GetRealTimeXml(bool isPCLogin, ref RealTimeSkillset skillsets, XmlTextWriter xmlText) {
-			NameIdData		 data = new NameIdData();
+			NameIdData		 nameId = new NameIdData();
 
 			for ( int i=0; i < agentSkillsets.Count; i++ ) {
 				SkillsetData elem = (SkillsetData)agentSkillsets[i];
@@ -94,8 +94,8 @@ namespace CCRSAppSvr {
 
 				//
 				// Skillset
-				data.Initialize(elem.skillsetId, skillsets.GetSkillsetNameById(elem.skillsetId), NameIdData._enNameIdType.SkillSet);
-				if ( data.OutputData( xmlText ) == false )
+				nameId.Initialize(elem.skillsetId, skillsets.GetSkillsetNameById(elem.skillsetId), NameIdData._enNameIdType.SkillSet);
+				if ( nameId.OutputData( xmlText ) == false )
 					return( false );
 
 				//
