@@ -53,14 +53,14 @@ namespace CCRSAppSvr
 			string			codeId;
 			string			codeName;
 			int				indexArray;
-			DateTime		tmpStartTime;
-			DateTime		tmpEndTime;
+			DateTime		prevStartTime;
+			DateTime		prevEndTime;
 
 			startTime		=	DateTime.MinValue;
 			endTime			=	DateTime.MinValue;
 
-			tmpStartTime	=	DateTime.MinValue;
-			tmpEndTime		=	DateTime.MinValue;
+			prevStartTime	=	DateTime.MinValue;
+			prevEndTime		=	DateTime.MinValue;
 
 			// Entries are walked in strides of nBlobACInfoBytesPerEntry; zero or negative
 			// numEntries writes nothing and returns true.
@@ -69,8 +69,8 @@ namespace CCRSAppSvr
 			{
 				// Save the old start and end times from the last go-around.
 				// Get the new start and end times from this particular code.
-				tmpStartTime	=	startTime;
-				tmpEndTime		=	endTime;
+				prevStartTime	=	startTime;
+				prevEndTime		=	endTime;
 				// The start and end times are read from the entry start and from offset 4, the
 				// length of the start field.
 				startTime		=	GlobalData.SecInBytesToDateTime( ref acInfo, indexArray );
@@ -81,21 +81,21 @@ namespace CCRSAppSvr
 
 				// Check to see if the code is from a new time block
 				// If I previously had startTime as minvalue (first time through the inner loop),
-				// and tmpStartTime is also minvalue, that means I didn't see a new start and end
+				// and prevStartTime is also minvalue, that means I didn't see a new start and end
 				// time from the last go-around, which is what I have to compare the current start
 				// and end time with to see if they're the same.  Yikes!  That means I need to
 				// do my work either starting with the second inner loop iteration, or here in 
 				// the outer loop which would make sense because that's where everything else is
 				// getting done.
-				if( tmpStartTime.CompareTo( startTime ) != 0 )
+				if( prevStartTime.CompareTo( startTime ) != 0 )
 				{
 					// I don't want to put out any stuff the very first time through the tree.
-					if( !tmpStartTime.Equals( DateTime.MinValue )
-						&& !tmpEndTime.Equals( DateTime.MinValue ) )
+					if( !prevStartTime.Equals( DateTime.MinValue )
+						&& !prevEndTime.Equals( DateTime.MinValue ) )
 					{
 						// OutputXML leaves an element open here, and WriteEndElement then closes
 						// the ActivityCode group opened earlier.
-						if( !XMLTimeSpanElement.OutputXML( xmlText, c_strPegTimeTag, tmpStartTime.ToString("s"), tmpEndTime.ToString("s") ) )
+						if( !XMLTimeSpanElement.OutputXML( xmlText, c_strPegTimeTag, prevStartTime.ToString("s"), prevEndTime.ToString("s") ) )
 						{
 							return false;
 						}
