@@ -50,7 +50,7 @@ namespace CCRSAppSvr
 		{
 			DateTime		timeStart;
 			DateTime		timeEnd;
-			string			str = "";
+			string			callId = "";
 
 			int				indexArray;
 			int				i;
@@ -58,7 +58,7 @@ namespace CCRSAppSvr
 			for( indexArray=0; indexArray<numEntries * GlobalData.nBlobConfInfoBytesPerEntry;
 				indexArray += GlobalData.nBlobConfInfoBytesPerEntry )
 			{
-				str		=	"{";
+				callId		=	"{";
 
 				// The first three GUID groups are stored little-endian, so the index XOR 3 or XOR
 				// 1 reverses bytes within each 4- or 2-byte group; the last 8 bytes keep their
@@ -66,38 +66,38 @@ namespace CCRSAppSvr
 				for( i=indexArray;
 					i < indexArray+4; i++ )
 				{
-					str +=	(string.Format("{0:x2}", confInfo[ i ^3 ] ));
+					callId +=	(string.Format("{0:x2}", confInfo[ i ^3 ] ));
 				}
-				str += '-';
+				callId += '-';
 
 				for( i=indexArray+4;
 					i < indexArray+6; i++ )
 				{
-					str +=	(string.Format("{0:x2}", confInfo[ i ^1 ] ));
+					callId +=	(string.Format("{0:x2}", confInfo[ i ^1 ] ));
 				}
-				str += '-';
+				callId += '-';
 
 				for( i=indexArray+6;
 					i < indexArray+8; i++ )
 				{
-					str +=	(string.Format("{0:x2}", confInfo[ i ^1 ] ));
+					callId +=	(string.Format("{0:x2}", confInfo[ i ^1 ] ));
 				}
-				str += '-';
+				callId += '-';
 
 				for( i=indexArray+8;
 					i < indexArray+10; i++ )
 				{
-					str +=	(string.Format("{0:x2}", confInfo[ i ] ));
+					callId +=	(string.Format("{0:x2}", confInfo[ i ] ));
 				}
-				str += '-';
+				callId += '-';
 
 				for( i=indexArray+10;
 					i < indexArray+16; i++ )
 				{
-					str +=	(string.Format("{0:x2}", confInfo[ i ] ));
+					callId +=	(string.Format("{0:x2}", confInfo[ i ] ));
 				}
 
-				str += '}';
+				callId += '}';
 
 				// The start time follows the 16-byte call id at offset 16, and the end time sits
 				// at offset 20.
@@ -105,7 +105,7 @@ namespace CCRSAppSvr
 				timeEnd		=	GlobalData.SecInBytesToDateTime( ref confInfo, indexArray + c_indexTimeEnd );
 
 				xmlText.WriteStartElement( c_strConfInfoTag );
-				xmlText.WriteElementString("CallId", str );
+				xmlText.WriteElementString("CallId", callId );
 				// The result of OutputXML is ignored here, so a failure does not stop the output.
 				XMLTimeSpanElement.OutputXML( xmlText, "Time", timeStart.ToString("s"), timeEnd.ToString("s") );
 				xmlText.WriteEndElement();
