@@ -107,7 +107,7 @@ namespace CCRSAppSvr
 		public String ReadString(byte [] buffer, int offset, out int bytesRead)
 		{
 			byte[] lenBb = new byte[4];
-			String s1 = "";
+			String result = "";
 			int bytesRead2 = 0;
 
 			bytesRead = 0;
@@ -119,18 +119,18 @@ namespace CCRSAppSvr
 			{
 				log.Error("[20041202113751] " + 
 					          "Could not read enough bytes for a string length");
-				return s1;
+				return result;
 			}
 			// if length is 0 then no point in continuing
 			if (iLen == 0)
-				return s1;
+				return result;
 
 			// length must fit in the supplied buffer
 			if (iLen < 0 || buffer == null || offset < 0 || offset > buffer.Length || iLen > buffer.Length - offset)
 			{
 				log.Error("[20041202113752] " + 
 					          "Invalid string length " + iLen);
-				return s1;
+				return result;
 			}
 
 			// length > 0, try reading string
@@ -139,13 +139,13 @@ namespace CCRSAppSvr
 			{
 				log.Error("[20041202113752] " + 
 					          "Could not read enough bytes for complete string");
-				return s1;
+				return result;
 			}
 
 			bytesRead += bytesRead2;
 			// convert to a string
-			s1 = GlobalData.RemoveInvalidChars(buffer, offset, iLen);
-			return s1;
+			result = GlobalData.RemoveInvalidChars(buffer, offset, iLen);
+			return result;
 		}
 		#endregion Nested Endian Reads
 
