@@ -90,7 +90,3 @@ namespace CCRSAppSvr
 		};
 	}
 }
-
-namespace CCRSService
-{
-}

@@ -1,4 +1,3 @@
-using CCRSService;
 using System.Xml;
 
 namespace CCRSAppSvr
