@@ -771,7 +771,7 @@ namespace CCRSAppSvr
             int readLen = 0;
             query = "";
             close = false;
-            bool isSSLStep = false;
+            bool expectContinue = false;
 
             iLockIndicator = 200009;
             // _lastRead is set only for the length of this read, so StuckInRead reports threads
@@ -840,7 +840,7 @@ namespace CCRSAppSvr
                         char[] cbuf = new char[conLen];
                         // "100 Continue" is sent only if the client asked with Expect and has not
                         // already started sending the body.
-                        if (isSSLStep && reader.Peek() == -1)
+                        if (expectContinue && reader.Peek() == -1)
                         {
                             csw.WriteBasic("HTTP/1.1 100 Continue\r\n\r\n");
                             csw.Flush();
@@ -864,7 +864,7 @@ namespace CCRSAppSvr
                     // "keep-alive"
                     if (lvoLine.IndexOf("Expect:") >= 0)
                     {
-                        isSSLStep = lvoLine.ToLower().IndexOf("100-continue") >= 0;
+                        expectContinue = lvoLine.ToLower().IndexOf("100-continue") >= 0;
                     }
                     else if (lvoLine.IndexOf("Connection:") >= 0)
                     {
