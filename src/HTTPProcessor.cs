@@ -768,7 +768,7 @@ namespace CCRSAppSvr
         {
             string lvoLine = null;
             int conLen = -1;
-            int readLen = 0;
+            int linesRead = 0;
             query = "";
             close = false;
             bool expectContinue = false;
@@ -793,7 +793,7 @@ namespace CCRSAppSvr
                     iStatusIndicator = 100002;
 
                     // More than 100 lines throws. The general catch turns that into close = true.
-                    if ((++readLen) > 100)
+                    if ((++linesRead) > 100)
                     {
                         throw new Exception("HTTP Request header too large (greater than 100)");
                     }
