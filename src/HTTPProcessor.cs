@@ -397,9 +397,9 @@ namespace CCRSAppSvr
                                                     // measured from 02:00 today. At 02:10, mins = 10 and
                                                     // the request is rejected. At 01:57, mins = -3 and
                                                     // it is allowed.
-                                                    DateTime lvoRO=new DateTime(now.Year, now.Month, now.Day, 2, 00, 00);
-                                                    TimeSpan tst=now-lvoRO;
-                                                    double mins=tst.TotalMinutes;
+                                                    DateTime cleanupStart=new DateTime(now.Year, now.Month, now.Day, 2, 00, 00);
+                                                    TimeSpan sinceCleanupStart=now-cleanupStart;
+                                                    double mins=sinceCleanupStart.TotalMinutes;
                                                     if (mins <= 18.0 && mins >= -2.0)
                                                     {
                                                         log.Warn("[20051121164800] [" + _threadName + " (" + _threadId + ")] Reject Hist Query from " + strRemoteEndPoint + " during DB cleanup!");
