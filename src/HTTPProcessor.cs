@@ -707,8 +707,8 @@ namespace CCRSAppSvr
         /// </summary>
         private bool IsComplete(string query)
         {
-            int lvoBreak = query.IndexOf("\r\n\r\n");
-            if (lvoBreak < 0)
+            int headerEnd = query.IndexOf("\r\n\r\n");
+            if (headerEnd < 0)
             {
                 log.Warn("[20050613154400] [" + _threadName + " (" + _threadId + ")] Query does not contain \r\n\r\n");
                 log.Warn("[20050613154400] [" + _threadName + " (" + _threadId + ")] Query length: " + query.Length.ToString());
@@ -745,7 +745,7 @@ namespace CCRSAppSvr
             // Example: the header break is at index 100 and Content-Length is 20. Then 100 + 4 +
             // 20 = 124 must equal query.Length. Any other length, shorter or longer, is reported
             // as incomplete.
-            if (lvoBreak + 4 + contLen == query.Length)
+            if (headerEnd + 4 + contLen == query.Length)
             {
                 log.Debug("[20041202114051] [" + _threadName + " (" + _threadId + ")] IsComplete Received complete query");
                 return true;
@@ -753,7 +753,7 @@ namespace CCRSAppSvr
 
             log.Debug("[20041202114052] [" + _threadName + " (" + _threadId + ")] IsComplete found Content-Length:" + contLen.ToString()
                 + " .  Now trying to read rest of query.");
-            log.Debug("[20041202114052] [" + _threadName + " (" + _threadId + ")] IsComplete EndQuery index = " + (lvoBreak + 4).ToString());
+            log.Debug("[20041202114052] [" + _threadName + " (" + _threadId + ")] IsComplete EndQuery index = " + (headerEnd + 4).ToString());
             log.Debug("[20041202114052] [" + _threadName + " (" + _threadId + ")] IsComplete QueryLength = " + query.Length.ToString());
             return false;
         }
@@ -766,7 +766,7 @@ namespace CCRSAppSvr
         /// </summary>
         private bool ReceiveCompleteQuery(StreamReader reader, ChunkedStreamWriter csw, out string query, ref bool keepAlive, out bool close)
         {
-            string lvoLine = null;
+            string line = null;
             int conLen = -1;
             int linesRead = 0;
             query = "";
@@ -789,7 +789,7 @@ namespace CCRSAppSvr
                     iLoopCount++;
 
                     iStatusIndicator = 100001;
-                    lvoLine = SafeReadLine(reader);
+                    line = SafeReadLine(reader);
                     iStatusIndicator = 100002;
 
                     // More than 100 lines throws. The general catch turns that into close = true.
@@ -797,7 +797,7 @@ namespace CCRSAppSvr
                     {
                         throw new Exception("HTTP Request header too large (greater than 100)");
                     }
-                    if (lvoLine == null)
+                    if (line == null)
                     {
                         break;
                     }
@@ -805,14 +805,14 @@ namespace CCRSAppSvr
                     // blank line ends the request as null.
                     if (query.Length == 0)
                     {
-                        if (lvoLine.IndexOf("GET") == 0)
+                        if (line.IndexOf("GET") == 0)
                         {
-                            log.Debug("[20050310120400] [" + _threadName + " (" + _threadId + ")] Received a GET request: \"" + lvoLine + "\"");
+                            log.Debug("[20050310120400] [" + _threadName + " (" + _threadId + ")] Received a GET request: \"" + line + "\"");
                             query="";
                             keepAlive = false;
                             return false;
                         }
-                        if (lvoLine.Length == 0)
+                        if (line.Length == 0)
                         {
                             log.Debug("[20050315112800] [" + _threadName + " (" + _threadId + ")] Blank line preceded query");
                             query=null;
@@ -820,16 +820,16 @@ namespace CCRSAppSvr
                             return false;
                         }
                     }
-                    query += lvoLine + "\r\n";
+                    query += line + "\r\n";
 
                     // A blank line with no body to follow ends the request
-                    if (lvoLine.Length == 0 && conLen <= 0)
+                    if (line.Length == 0 && conLen <= 0)
                     {
                         break;
                     }
 
                     //End of the headers, read the body
-                    if (lvoLine.Length == 0 && conLen > 0)
+                    if (line.Length == 0 && conLen > 0)
                     {
                         // Bodies over 2048 characters are refused before the buffer is allocated.
                         if (conLen > 2048)
@@ -855,35 +855,35 @@ namespace CCRSAppSvr
                             got += n;
                         }
                         iStatusIndicator = 100004;
-                        query += (lvoLine = new string(cbuf, 0, got));
+                        query += (line = new string(cbuf, 0, got));
 
                         break;
                     }
 
                     ////////////////// Looking for diff Headers ////////////////////
                     // "keep-alive"
-                    if (lvoLine.IndexOf("Expect:") >= 0)
+                    if (line.IndexOf("Expect:") >= 0)
                     {
-                        expectContinue = lvoLine.ToLower().IndexOf("100-continue") >= 0;
+                        expectContinue = line.ToLower().IndexOf("100-continue") >= 0;
                     }
-                    else if (lvoLine.IndexOf("Connection:") >= 0)
+                    else if (line.IndexOf("Connection:") >= 0)
                     {
                         // Keep-alive survives only if the Connection header names it. Any other
                         // Connection value turns it off for the connection.
-                        keepAlive = keepAlive && lvoLine.ToLower().IndexOf("keep-alive") >= 0;
+                        keepAlive = keepAlive && line.ToLower().IndexOf("keep-alive") >= 0;
                     }
-                    else if (lvoLine.IndexOf("Content-Length:") >= 0)
+                    else if (line.IndexOf("Content-Length:") >= 0)
                     {
                         iStatusIndicator = 100005;
-                        int idx = lvoLine.IndexOf("Content-Length:");
+                        int idx = line.IndexOf("Content-Length:");
 
                         // idx + 15 skips "Content-Length:"; Parse skips the spaces before the value.
-                        conLen = Int32.Parse(lvoLine.Substring(idx + 15, lvoLine.Length - 15 - idx));
+                        conLen = Int32.Parse(line.Substring(idx + 15, line.Length - 15 - idx));
                         iStatusIndicator = 100006;
                     }
                 }
 
-                if (lvoLine == null)
+                if (line == null)
                 {
                     log.Debug("[200503151615] [" + _threadName + " (" + _threadId + ")] Received null from readline");
                     close = true;
@@ -892,7 +892,7 @@ namespace CCRSAppSvr
                     return false;
                 }
 
-                log.Debug("[20041202113618] [" + _threadName + " (" + _threadId + ")] Received " + lvoLine.Length.ToString() + " characters of content");
+                log.Debug("[20041202113618] [" + _threadName + " (" + _threadId + ")] Received " + line.Length.ToString() + " characters of content");
             }
             catch (System.IO.IOException io)
             {
@@ -1143,7 +1143,7 @@ namespace CCRSAppSvr
         {
             int c;
             int idx = 0;
-            string lvoBuf = "";
+            string lineBuf = "";
             bool isRet = false, isLine = false;
 
             // Infinite loop protection: limit the line length.
@@ -1171,7 +1171,7 @@ namespace CCRSAppSvr
                     isRet = false;
                 }
 
-                lvoBuf += (char)c;
+                lineBuf += (char)c;
             }
 
             if (idx >= 512)
@@ -1184,14 +1184,14 @@ namespace CCRSAppSvr
             {
                 if (isLine)
                 {
-                    return lvoBuf.Substring(0, idx - 2);
+                    return lineBuf.Substring(0, idx - 2);
                 }
             }
             if (isLine || isRet)
             {
-                return lvoBuf.Substring(0, idx - 1);
+                return lineBuf.Substring(0, idx - 1);
             }
-            return lvoBuf;
+            return lineBuf;
         }
 
         /// <summary>
