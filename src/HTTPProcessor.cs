@@ -111,7 +111,7 @@ namespace CCRSAppSvr
             {
                 header +=
                     "Connection: Keep-Alive" + "\r\n" +
-                    "Keep-Alive: timeout=" + keepAliveTimeout.ToString() + "\r\n"; ;
+                    "Keep-Alive: timeout=" + keepAliveTimeout.ToString() + "\r\n";
             }
             else
             {
