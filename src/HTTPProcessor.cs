@@ -690,9 +690,9 @@ namespace CCRSAppSvr
                 log.Warn("[20060117103100] [" + _threadName + " (" + _threadId + ")] Thread was aborted");
                 throw;
             }
-            catch (System.Exception oh)
+            catch (System.Exception e)
             {
-                log.Warn("[20050908125500] [" + _threadName + " (" + _threadId + ")] HTTPProcessor:ProcessRequest", oh);
+                log.Warn("[20050908125500] [" + _threadName + " (" + _threadId + ")] HTTPProcessor:ProcessRequest", e);
             }
             finally
             {
