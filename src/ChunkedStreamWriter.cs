@@ -68,8 +68,8 @@ namespace CCRSAppSvr
         {
             // Each character becomes its own chunk, costing several bytes of framing per
             // character.
-            byte[] _bytes = _encoding.GetBytes(new char[]{data});
-            WriteBytes(_bytes, 0, _bytes.Length);
+            byte[] bytes = _encoding.GetBytes(new char[]{data});
+            WriteBytes(bytes, 0, bytes.Length);
             return;
         }
 
@@ -81,9 +81,9 @@ namespace CCRSAppSvr
             {
                 return;
             }
-            byte[] _bytes = _encoding.GetBytes(data);
+            byte[] bytes = _encoding.GetBytes(data);
             
-            WriteBytes(_bytes, 0, _bytes.Length);
+            WriteBytes(bytes, 0, bytes.Length);
             return;
         }
         public override void Write(string data)
@@ -93,9 +93,9 @@ namespace CCRSAppSvr
                 return;
             }
             
-            byte[] _bytes = _encoding.GetBytes(data);
+            byte[] bytes = _encoding.GetBytes(data);
             
-            WriteBytes(_bytes, 0, _bytes.Length);
+            WriteBytes(bytes, 0, bytes.Length);
             return;
         }
         public override void Write(char[] data,
@@ -124,11 +124,11 @@ namespace CCRSAppSvr
                 throw new ArgumentException("data.Length - index < count");
             }
 
-            byte[] _bytes = _encoding.GetBytes(data, index, count);
+            byte[] bytes = _encoding.GetBytes(data, index, count);
             // we don't need designated versions of WriteBytes because
             // it is highly optimized, and the override will take care
             // of the rest for us :)
-            WriteBytes(_bytes, 0, _bytes.Length);
+            WriteBytes(bytes, 0, bytes.Length);
             return;
         }
 
@@ -150,9 +150,9 @@ namespace CCRSAppSvr
         {
             // The chunk size is written in hex with no padding; for example 300 bytes becomes
             // "12C".
-            byte[] _num = _encoding.GetBytes(count.ToString("X"));
+            byte[] sizeDigits = _encoding.GetBytes(count.ToString("X"));
 
-            WriteRaw(_num, 0, _num.Length);
+            WriteRaw(sizeDigits, 0, sizeDigits.Length);
             WriteRaw(_endLine, 0, _endLine.Length);
             WriteRaw(data, index, count);
             WriteRaw(_endLine, 0, _endLine.Length);
@@ -219,8 +219,8 @@ namespace CCRSAppSvr
         public void Write(UnmanagedMemoryStream data)
         {
             // write the count
-            byte[] _num = _encoding.GetBytes(data.Length.ToString("X"));
-            WriteRaw(_num, 0, _num.Length);
+            byte[] sizeDigits = _encoding.GetBytes(data.Length.ToString("X"));
+            WriteRaw(sizeDigits, 0, sizeDigits.Length);
 
             // write the rest of the chunk
             WriteRaw(_endLine, 0, _endLine.Length);
@@ -247,8 +247,8 @@ namespace CCRSAppSvr
         /// </summary>
         public void WriteBasic(string data)
         {
-            byte[] _bytes = _encoding.GetBytes(data);
-            WriteRaw(_bytes, 0, _bytes.Length);
+            byte[] bytes = _encoding.GetBytes(data);
+            WriteRaw(bytes, 0, bytes.Length);
         }
     }
 }
