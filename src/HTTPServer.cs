@@ -486,12 +486,12 @@ namespace CCRSAppSvr
 			try
 			{
 				IPEndPoint localEP = new IPEndPoint(IPAddress.Any, listenPort);
-				_secSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				_secSocket.Bind(localEP);
+				_listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				_listenSocket.Bind(localEP);
 				// Up to 10 connections can wait in the backlog while the loop gives a request to a
 				// worker.
-				_secSocket.Listen(10);
-				_log.Info("[20041202113958] HTTP Server Listening on " + _secSocket.LocalEndPoint.ToString());
+				_listenSocket.Listen(10);
+				_log.Info("[20041202113958] HTTP Server Listening on " + _listenSocket.LocalEndPoint.ToString());
 
 				while(!_shutdown)
 				{
@@ -501,7 +501,7 @@ namespace CCRSAppSvr
 						int timeout = 10;
 
 						iStatusIndicator = 300001;
-						Socket clientConnection = _secSocket.Accept();
+						Socket clientConnection = _listenSocket.Accept();
 						iStatusIndicator = 300002;
 
 						if (clientConnection == null || _shutdown)
@@ -664,7 +664,7 @@ namespace CCRSAppSvr
 		{
 			// Copied to a local so the same socket is locked and closed even if the field changes
 			// meanwhile.
-			Socket serverSocket = _secSocket;
+			Socket serverSocket = _listenSocket;
 
 			_log.Debug("[20041202114000] HTTPServer closing sockets and servers");
 			try
@@ -721,7 +721,7 @@ namespace CCRSAppSvr
 		object _requestPendingLock = new object();
 		bool _requestPending = false;
 		bool _shutdown = false;
-		Socket _secSocket = null;
+		Socket _listenSocket = null;
 		/// <summary>
 		/// Static, so every HTTPServer instance shares these three worker slots and their lock.
 		/// </summary>
