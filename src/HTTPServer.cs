@@ -207,21 +207,21 @@ namespace CCRSAppSvr
 		
 		private bool GetParamVal(string query, int qIndex, int qLen, bool bRemoveEscSeq, out string val, out int valLen)
 		{
-			int ampIndex, nextIndex;
+			int sepIndex, nextIndex;
 			char[] sepArray = new Char[3]	{'&', '\r', '\n'};
 			val = "";
 
-			ampIndex = query.IndexOfAny(sepArray, qIndex);
+			sepIndex = query.IndexOfAny(sepArray, qIndex);
 			// Skips the parameter name plus one character for '='. Example: "QType=rpt&..." with
 			// the name at 0 gives nextIndex 0+1+5 = 6, the '&' at 9, so valLen 3 ("rpt").
 			nextIndex = qIndex+1+qLen;
 			valLen = 0;
 			// Each separator ('&', CR or LF) ends the value; none found means the value runs to
 			// the end of the query.
-			if (nextIndex < 0 || (ampIndex >= 0 && ampIndex < nextIndex))
+			if (nextIndex < 0 || (sepIndex >= 0 && sepIndex < nextIndex))
 				return false;
-			if(ampIndex >= 0)
-				valLen = ampIndex - nextIndex;
+			if(sepIndex >= 0)
+				valLen = sepIndex - nextIndex;
 			else
 				valLen =(query.Length - nextIndex);
 
