@@ -230,7 +230,7 @@ namespace CCRSAppSvr
 				val = query.Substring(nextIndex, valLen);
 				if(val.IndexOf('%') >= 0)
 				{
-					string str = "";
+					string decoded = "";
 					int begIndex = 0, endIndex = 0;
 					string convStr;
 					// Each '%' and the two hex digits after it become one character, so
@@ -245,17 +245,17 @@ namespace CCRSAppSvr
 							if(begIndex + 2 >= val.Length || !Uri.IsHexDigit(val[begIndex + 1]) || !Uri.IsHexDigit(val[begIndex + 2]))
 								return false;
 							begIndex++;
-							str += val.Substring(endIndex, begIndex - endIndex - 1);
+							decoded += val.Substring(endIndex, begIndex - endIndex - 1);
 							convStr += val[begIndex++];
 							convStr += val[begIndex];
 							char convVal = System.Convert.ToChar(System.Convert.ToInt32(convStr,16));
-							str += convVal;
+							decoded += convVal;
 							endIndex = begIndex+1;
 						}
 						else
-							str += val.Substring(endIndex);
+							decoded += val.Substring(endIndex);
 					}
-					val = str;
+					val = decoded;
 				}
 			}
 			else
