@@ -144,8 +144,7 @@ namespace CCRSAppSvr
                 chs[charCounter++] = (char) ('0' + (7 & (b >> 3)));
                 chs[charCounter++] = (char) ('0' + (7 & (b >> 0)));
             }
-            string tmpStr = new string(chs);
-            return tmpStr;
+            return new string(chs);
         }
         /// <summary>
         /// The parameter type is set explicitly to DateTime instead of being inferred from the
