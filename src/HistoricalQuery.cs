@@ -62,12 +62,12 @@ namespace CCRSAppSvr
 			IDataReader rd = null;
 
             // Only process if we're connected to a recognized CC server
-            String rval;
+            String errorReason;
 
             // A null return means the contact-center check passed; any other string is used as the
             // error code written to the client.
-            rval = GlobalData.VerifyCCStatus(password);
-            if (rval == null)
+            errorReason = GlobalData.VerifyCCStatus(password);
+            if (errorReason == null)
             {
                 dbConnection = GlobalData.GetDBConn();
 
@@ -225,7 +225,7 @@ namespace CCRSAppSvr
             }
             else
             {
-                ErrorData.OutputError (xmlText, rval, DateTime.Now, rawQuery);
+                ErrorData.OutputError (xmlText, errorReason, DateTime.Now, rawQuery);
                 return true;
             }
 		}
