@@ -81,7 +81,7 @@ namespace CCRSAppSvr
                             // if the newest data year is in the default value as a proxy for the 
                             // CC never having a skillset configured we have to say:
                             // no data :(
-                            ErrorData.OutputError(xmlText, "NoCCData", DateTime.Now, rawQuery);
+                            ErrorData.OutputError(xmlText, ErrorData.ErrorCodeType.NoCCData, DateTime.Now, rawQuery);
                             log.Info("HistoricalQuery failed - NoCCData - Configure a skillset and try again");
                             dbConnection.Close();
 
@@ -138,7 +138,7 @@ namespace CCRSAppSvr
                     catch (Exception e)
                     {
                         log.Error("Could not connect to DB", e);
-                        ErrorData.OutputError(xmlText, "CannotConnectToDB", DateTime.Now, rawQuery);
+                        ErrorData.OutputError(xmlText, ErrorData.ErrorCodeType.CannotConnectToDB, DateTime.Now, rawQuery);
                         return true;
                     }
 
