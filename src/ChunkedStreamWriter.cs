@@ -11,7 +11,7 @@ namespace CCRSAppSvr
     /// </summary>
     public class ChunkedStreamWriter : TextWriter       // writes HTTP chunked data to an underlying stream
     {
-        private const int _length = 1024;
+        private const int _bufferSize = 1024;
 
         private Stream _stream;             // the underlying stream I'm writing to
         private Encoding _encoding;         // the encoding I'm using to write
@@ -20,8 +20,8 @@ namespace CCRSAppSvr
         private byte[] _endRsp;             // Constant bytes
         private byte[] _buffer;             // buffer for my underlying stream
         /// <summary>
-        /// This is the count of bytes pending in _buffer, from 0 to _length; the buffer is flushed
-        /// when it reaches _length.
+        /// This is the count of bytes pending in _buffer, from 0 to _bufferSize; the buffer is flushed
+        /// when it reaches _bufferSize.
         /// </summary>
         private int _index;                 // the last real place in the buffer
 
@@ -38,7 +38,7 @@ namespace CCRSAppSvr
         {
             _stream = stream;
             _encoding = encoding;
-            _buffer = new byte[_length];
+            _buffer = new byte[_bufferSize];
             _index = 0;
 
             InitConsts();
@@ -49,7 +49,7 @@ namespace CCRSAppSvr
         {
             _stream = stream;
             _encoding = Encoding.ASCII;
-            _buffer = new byte[_length];
+            _buffer = new byte[_bufferSize];
             _index = 0;
 
             InitConsts();
@@ -166,15 +166,15 @@ namespace CCRSAppSvr
             // is full, so data of any length fits through the 1024-byte buffer.
             while (copied < count)
             {
-                if (_index == _length)
+                if (_index == _bufferSize)
                 {
                     Flush();
                 }
-                if (count - copied > _length - _index)
+                if (count - copied > _bufferSize - _index)
                 {
-                    Array.Copy(data, copied + index, _buffer, _index, _length - _index);
-                    copied += _length - _index;
-                    _index = _length;
+                    Array.Copy(data, copied + index, _buffer, _index, _bufferSize - _index);
+                    copied += _bufferSize - _index;
+                    _index = _bufferSize;
                 }
                 else
                 {
